@@ -1,4 +1,3 @@
-using ControlUnitProfessional;
 
 namespace MRIUnit
 {
