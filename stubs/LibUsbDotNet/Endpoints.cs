@@ -81,7 +81,7 @@ namespace LibUsbDotNet
         {
             while (generation == _generation)
             {
-                byte[] transfer = _device.Take(_ep, 50);
+                byte[] transfer = _device.Take(_ep, 50, () => generation == _generation);
                 if (transfer == null)
                 {
                     continue;
@@ -103,7 +103,7 @@ namespace LibUsbDotNet
         public ErrorCode Read(byte[] buffer, int offset, int count, int timeout, out int transferLength)
         {
             transferLength = 0;
-            byte[] transfer = _device.Take(_ep, timeout);
+            byte[] transfer = _device.Take(_ep, timeout, () => true);
             if (transfer == null)
             {
                 return ErrorCode.IoTimedOut;

@@ -156,22 +156,24 @@ namespace LibUsbDotNet
             return ErrorCode.None;
         }
 
-        /// <summary>The next transfer sent on a read endpoint, or null after the timeout.</summary>
-        internal byte[] Take(ReadEndpointID ep, int timeout)
+        /// <summary>
+        /// The next transfer sent on a read endpoint, or null after the timeout or once the
+        /// reader no longer wants it.
+        /// </summary>
+        internal byte[] Take(ReadEndpointID ep, int timeout, Func<bool> wanted)
         {
             Queue<byte[]> queue = ep == ReadEndpointID.Ep06 ? _ep6Sent : _ep8;
             DateTime end = DateTime.Now.AddMilliseconds(timeout);
             lock (this)
             {
-                while (queue.Count == 0)
+                while (wanted())
                 {
+                    if (queue.Count > 0) return queue.Dequeue();
                     int left = (int)(end - DateTime.Now).TotalMilliseconds;
-                    if (left <= 0 || !Monitor.Wait(this, left))
-                    {
-                        if (queue.Count == 0) return null;
-                    }
+                    if (left <= 0) break;
+                    Monitor.Wait(this, Math.Min(left, 50));
                 }
-                return queue.Dequeue();
+                return null;
             }
         }
 
