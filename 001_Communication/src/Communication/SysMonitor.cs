@@ -342,6 +342,8 @@ namespace Communication
 
         public void updateStatus()
         {
+            updateStatusInt();
+            _TEMPERATURE = mMeasurements.SYSMON_TEMPERATURE;
         }
 
 
