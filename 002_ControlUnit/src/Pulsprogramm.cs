@@ -1234,7 +1234,7 @@ namespace ControlUnit
 
         public string getVersion()
         {
-            return "";
+            return Info.Version;
         }
         #endregion
 

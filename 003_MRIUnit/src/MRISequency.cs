@@ -183,7 +183,7 @@ namespace MRIUnit
         {
             if (this.DebugEnableU64)
             {
-                cUnit.writeToFile64(filename, raw);
+                cUnit.writeToFileU16(filename);
             }
         }
         public static void exctractArrayToFile(ushort[] commands, String filename)
