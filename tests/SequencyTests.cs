@@ -178,5 +178,42 @@ namespace Tests
                 File.Delete(file);
             }
         }
+    
+        [Fact]
+        public void SaveAndLoadASequence()
+        {
+            MRISequency saved = TwoLoops();
+            DigitalIO io = new DigitalIO(2, 1);
+            io.Elements[1] = 1;
+            io.EventTime[1, 0] = 3e-6;
+            io.IOValues[1, 0] = 6;
+            saved.passDigitalIO(io);
+            HFAcquisition acq = new HFAcquisition(1, 1);
+            acq.Elements[0] = 1;
+            acq.StartTime[0, 0] = 0.1234567891;
+            acq.StopTime[0, 0] = 0.2;
+            acq.Phase2[0, 0] = -33.3;
+            acq.DecimationRate[0, 0] = 125;
+            saved.passHFAcquisitions(acq);
+            string file = Path.GetTempFileName();
+            try
+            {
+                saved.XMLSaveMySequency(file);
+                MRISequency loaded = new MRISequency();
+                loaded.XMLLoadMySequency(file);
+                saved.createSequency();
+                loaded.createSequency();
+                Assert.Equal(saved.getCommandArray(), loaded.getCommandArray());
+                Assert.Contains("0.1234567891", File.ReadAllText(file));
+
+                File.WriteAllText(file, "<Sequency>");
+                Assert.Throws<System.Xml.XmlException>(() => loaded.XMLLoadMySequency(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+            Assert.Throws<FileNotFoundException>(() => new MRISequency().XMLLoadMySequency(file));
+        }
     }
 }

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Reflection;
+using System.Xml.Linq;
 
 namespace MRIUnit
 { 
@@ -951,11 +955,71 @@ namespace MRIUnit
         }
         public void XMLSaveMySequency(String file)
         {
-
+            new XDocument(XMLFromValue("Sequency", mySequency)).Save(file);
         }
         public void XMLLoadMySequency(String file)
         {
-
+            mySequency = (Sequency)XMLToValue(XDocument.Load(file).Root, typeof(Sequency));
+        }
+        /// <summary>
+        /// Every public field becomes an element: a number as its invariant text, an array as its
+        /// lengths and its values in row order, a part as the elements of its own fields.
+        /// </summary>
+        private static XElement XMLFromValue(String name, object value)
+        {
+            XElement element = new XElement(name);
+            if (value is Array array)
+            {
+                int[] lengths = new int[array.Rank];
+                for (int d = 0; d < array.Rank; d++) lengths[d] = array.GetLength(d);
+                List<String> values = new List<String>();
+                foreach (object item in array) values.Add(Convert.ToString(item, CultureInfo.InvariantCulture));
+                element.SetAttributeValue("Lengths", String.Join(" ", lengths));
+                element.Value = String.Join(" ", values);
+            }
+            else if (value.GetType().IsPrimitive)
+            {
+                element.Value = Convert.ToString(value, CultureInfo.InvariantCulture);
+            }
+            else
+            {
+                foreach (FieldInfo field in value.GetType().GetFields())
+                {
+                    element.Add(XMLFromValue(field.Name, field.GetValue(value)));
+                }
+            }
+            return element;
+        }
+        private static object XMLToValue(XElement element, Type type)
+        {
+            if (type.IsArray)
+            {
+                int[] lengths = Array.ConvertAll(element.Attribute("Lengths").Value.Split(' '), int.Parse);
+                String[] values = element.Value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                Array array = Array.CreateInstance(type.GetElementType(), lengths);
+                int[] index = new int[lengths.Length];
+                for (int i = 0; i < values.Length; i++)
+                {
+                    int rest = i;
+                    for (int d = lengths.Length - 1; d >= 0; d--)
+                    {
+                        index[d] = rest % lengths[d];
+                        rest /= lengths[d];
+                    }
+                    array.SetValue(Convert.ChangeType(values[i], type.GetElementType(), CultureInfo.InvariantCulture), index);
+                }
+                return array;
+            }
+            if (type.IsPrimitive)
+            {
+                return Convert.ChangeType(element.Value, type, CultureInfo.InvariantCulture);
+            }
+            object part = Activator.CreateInstance(type);
+            foreach (FieldInfo field in type.GetFields())
+            {
+                field.SetValue(part, XMLToValue(element.Element(field.Name), field.FieldType));
+            }
+            return part;
         }
     }
 }
