@@ -34,7 +34,7 @@ namespace LibUsbDotNet
         }
     }
 
-    public class UsbEndpointReader : IDisposable
+    public class UsbEndpointReader
     {
         public static int DefReadBufferSize = 4096;
 
@@ -54,7 +54,7 @@ namespace LibUsbDotNet
             _readBufferSize = readBufferSize;
         }
 
-        public bool IsDisposed { get; private set; }
+        public bool IsDisposed { get { return false; } }
 
         /// <summary>While true, a background thread raises DataReceived for each sent transfer.</summary>
         public bool DataReceivedEnabled
@@ -131,11 +131,5 @@ namespace LibUsbDotNet
         }
 
         public bool Reset() { return true; }
-
-        public void Dispose()
-        {
-            DataReceivedEnabled = false;
-            IsDisposed = true;
-        }
     }
 }
