@@ -27,17 +27,12 @@ talker.myRX.createDoubleMatrixMatlab(1, 4);
 talker.myRX.DecimationRate = new double[] { 0 };
 
 // The console's answer: data mode 0 records, row 0, columns 0..3, real value 100*(c+1), imaginary -(c+1).
-byte[] records = new byte[4 * 16];
+ushort[] records = new ushort[4 * 8];
 for (int c = 0; c < 4; c++)
 {
-    ushort[] words = { 0, (ushort)c, 0, 0, (ushort)(100 * (c + 1)), 0xFFFF, 0xFFFF, (ushort)-(c + 1) };
-    for (int w = 0; w < 8; w++)
-    {
-        records[c * 16 + 2 * w] = (byte)words[w];
-        records[c * 16 + 2 * w + 1] = (byte)(words[w] >> 8);
-    }
+    new ushort[] { 0, (ushort)c, 0, 0, (ushort)(100 * (c + 1)), 0xFFFF, 0xFFFF, (ushort)-(c + 1) }.CopyTo(records, c * 8);
 }
-console.GiveEp6(records);
+console.GiveEp6(Bytes(records));
 
 ManualResetEventSlim received = new ManualResetEventSlim();
 talker.myRX.DataReceived += (s, e) => received.Set();
@@ -53,16 +48,22 @@ ushort[] status = new ushort[109];
 status[15] = 600;
 status[71] = 20221129 >> 16;
 status[72] = 20221129 & 0xFFFF;
-byte[] reply = new byte[status.Length * 2];
-for (int i = 0; i < status.Length; i++)
-{
-    reply[2 * i] = (byte)status[i];
-    reply[2 * i + 1] = (byte)(status[i] >> 8);
-}
-console.GiveEp8(reply);
+console.GiveEp8(Bytes(status));
 DEVStatus devStatus = talker.myMon.DeviceStatus();
 Console.WriteLine("temperature: " + devStatus.SYSMON_TEMPERATURE.ToString("F2") + " C, version: " + devStatus.VERSION);
 
 talker.DestructorPowersOff = false;
 talker.Dispose();
 console.Unplug();
+
+// The console sends 16-bit words low byte first.
+static byte[] Bytes(ushort[] words)
+{
+    byte[] bytes = new byte[words.Length * 2];
+    for (int i = 0; i < words.Length; i++)
+    {
+        bytes[2 * i] = (byte)words[i];
+        bytes[2 * i + 1] = (byte)(words[i] >> 8);
+    }
+    return bytes;
+}
