@@ -88,6 +88,8 @@ namespace Tests
             Assert.Equal(new byte[] { 0x80, 0xF0, 0x05 }, console.Ep2Writes[0]);
             Assert.Equal(InitWords, console.Words(WriteEndpointID.Ep02).Skip(1));
             Assert.Equal("Programming message: None\n", device.confMessage);
+            Assert.True(device.SendVendorCommand(0xB7, 0));
+            Assert.False(device.FPGAGetDone());
         }
 
         [Fact]

@@ -155,6 +155,7 @@ namespace Tests
             _console.GiveEp8(Bytes(0x1234));
             Assert.Equal(uint.MaxValue, mon.get_HFDAC_SPI_READ());
             Assert.Equal(new ushort[] { 0x0107, 0, 0xAAAA, 0x8000 }, _console.Words(WriteEndpointID.Ep04).Skip(26));
+            Assert.Equal(uint.MaxValue, mon.get_HFDAC_SPI_READ());
         }
     }
 }

@@ -112,7 +112,7 @@ namespace LibUsbDotNet
                     VendorRequests.Add(packet);
                     return true;
                 }
-                string reply = packet.Request == 0xB8 ? (Configured ? "01" : "00") : packet.Request.ToString("X2") + "OK";
+                string reply = packet.Request == 0xB8 ? "\0" + (Configured ? "1" : "0") : packet.Request.ToString("X2") + "OK";
                 for (int i = 0; i < reply.Length && i < bufferLength; i++)
                 {
                     buffer[i] = (byte)reply[i];

@@ -17,7 +17,7 @@ mkdir -p /sys/class/tty/ttyLIFT0/device/tty /sys/class/tty/ttyCTRL0/device/tty
 rm -f "$SERIAL_LIFT" "$SERIAL_CONTROL_UNIT"
 exec 3< <(exec /usr/bin/python3 "$here/serial_devices.py" "$SERIAL_LIFT" lift "$SERIAL_CONTROL_UNIT" "control:$SERIAL_CONTROL_UNIT_MAC")
 devices=$!
-trap 'kill $devices 2>/dev/null || true; rm -f "$SERIAL_LIFT" "$SERIAL_CONTROL_UNIT"' EXIT
+trap '{ kill $devices && wait $devices; } 2>/dev/null || true; rm -f "$SERIAL_LIFT" "$SERIAL_CONTROL_UNIT"' EXIT
 read -r -t 10 ready <&3
 set +e
 "$@"

@@ -327,9 +327,9 @@ namespace Communication {
                 if (commandBuffer.Length >= 2)
                 {
 
-                    // The reply is two ASCII digits and the second is the done flag, e.g. '0','1'
-                    // gives 49, and 49 - 48 > 0 returns true.
-                    iret = (Int32)commandBuffer[1];
+                    // The first two reply bytes form a big-endian value, e.g. 0x00,0x31 gives 49,
+                    // and 49 - 48 > 0 returns true.
+                    iret = (Int32)commandBuffer[0] * 256 + (Int32)commandBuffer[1];
                 }
                 // Only values above 48 count as done; short or failed replies leave iret at 0 and
                 // return false.

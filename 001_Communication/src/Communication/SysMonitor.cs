@@ -356,7 +356,7 @@ namespace Communication
         public uint get_HFDAC_SPI_READ()
         {
             uint[] data = new uint[2] { Status.GET_HFDAC_SPI, Status.PACKETEND_EP8 };
-            ushort[] send = new ushort[4];
+            ushort[] send = new ushort[0];
             sendCommand(data);
             receiveData(ref send);
             if (send.Length > 1)
