@@ -361,6 +361,12 @@ namespace Tests
             acq.extractAcquisitions(ref windows, 1, 2);
             Assert.Equal(new[] { 3, 0 }, windows.DataMode);
             Assert.Equal(1, windows.adressOffset);
+            windows.SetDecimation[0] = true;
+            Pulsprogramm p = new Pulsprogramm();
+            p.createHFAcquisitions(ref windows);
+            ushort[] registers = p.getCommandArrayU64().Select(w => (ushort)(w >> 48)).ToArray();
+            Assert.Equal(new ushort[] { 0x1001, 0x1002 }, registers.Where(r => r >> 8 == 0x10));
+            Assert.Equal(new ushort[] { 0x1801, 0x1802 }, registers.Where(r => r >> 8 == 0x18));
 
             Gradient g = new Gradient(3);
             double[] times = { 0, 1e-3 };

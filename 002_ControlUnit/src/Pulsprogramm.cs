@@ -1820,12 +1820,12 @@ namespace ControlUnit
                     }
                     // Bit 13 (8192) is set to enable decimation, and the data mode goes in bits
                     // 16..19. Example: rate 100, mode 1 gives 100 + 8192 + 65536 = 73828.
-                    createDecimationRateData((((uint)Math.Round(hfacquisition.DecimationRate[i])) + 8192 + (uint)((hfacquisition.DataMode[i] & 0x0F) << 16)), i);
+                    createDecimationRateData((((uint)Math.Round(hfacquisition.DecimationRate[i])) + 8192 + (uint)((hfacquisition.DataMode[i] & 0x0F) << 16)), i + hfacquisition.adressOffset);
                 }
                 else
                 {
                     // With decimation off, only the data mode is written, with bit 13 clear.
-                    createAdressData((uint)(0x1800 + i), (UInt64)((hfacquisition.DataMode[i] & 0x0F) << 16));
+                    createAdressData((uint)(0x1800 + i + hfacquisition.adressOffset), (UInt64)((hfacquisition.DataMode[i] & 0x0F) << 16));
                 }
             }
 
