@@ -91,6 +91,15 @@ namespace Tests
             seq.clearCommmandArray();
             seq.createSequency();
             Assert.Equal(TwoLoopCommands, seq.getCommandArrayU64());
+
+            MRISequency preamp = Small();
+            HFAcquisition acquisition = new HFAcquisition(1, 1);
+            acquisition.Elements[0] = 1;
+            acquisition.autoEnd[0] = false;
+            acquisition.Preamplifier[0] = 0.5;
+            preamp.passHFAcquisitions(acquisition);
+            preamp.createSequency();
+            Assert.Contains(0xFF40_0000_0010_3333ul, preamp.getCommandArrayU64());
         }
 
         [Fact]
@@ -147,6 +156,7 @@ namespace Tests
             Assert.Equal(-1, seq.CommandArrayU64_FindIndex(0xFF30, 2));
             Assert.Equal(26, seq.CommandArrayU64_FindIndex(0xFF30, -1));
             Assert.Equal(21, seq.CommandArrayU64_FindIndex(0xFF30, -2));
+            Assert.Equal(0, seq.CommandArrayU64_FindIndex(0x3000, -2));
             Assert.Equal(-1, seq.CommandArrayU64_FindIndex(0xFF30, 29));
             Assert.Equal(-1, seq.CommandArrayU64_FindIndex(0x1234, 0));
 
@@ -165,7 +175,6 @@ namespace Tests
                 seq.writeToFileU16(file, true);
                 Assert.False(File.Exists(file));
                 seq.DebugEnableU64 = true;
-                seq.getCommandArray();
                 seq.writeToFile64(file, true);
                 Assert.Equal(28, File.ReadAllLines(file).Length);
                 seq.writeToFileU16(file, true);

@@ -145,7 +145,7 @@ namespace MRIUnit
                 fundNum = -1;
                 // fundNum starts at -1 so that position -1 returns the last match, -2 the one
                 // before it, and so on, counting backwards from the end of the list.
-                for (int i = cUnit.commandCountU64 - 1; i > 0; i--)
+                for (int i = cUnit.commandCountU64 - 1; i >= 0; i--)
                 {
                     tmpcmd = (ushort)((cUnit.commandArrayU64[i] >> 48) & 0xffff);
                     if (command == tmpcmd)
@@ -187,6 +187,7 @@ namespace MRIUnit
         {
             if (this.DebugEnableU64)
             {
+                Compose();
                 cUnit.writeToFileU16(filename);
             }
         }
@@ -855,6 +856,7 @@ namespace MRIUnit
                     e.autoEnd = acqs.autoEnd[i];
                     e.onlyRaw = acqs.onlyRaw[i];
                     e.setPreamplifier = acqs.setPreamplifier[i];
+                    e.Preamplifier = acqs.Preamplifier[i];
                     e.fPowerSync = acqs.fPowerSync[i];
                     e.setAutoPowerSyncFrequency = acqs.setAutoPowerSyncFrequency[i];
                     e.setPowerSyncFrequency = acqs.setPowerSyncFrequency[i];                    
