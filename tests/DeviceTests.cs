@@ -51,6 +51,11 @@ namespace Tests
             console.Unplug();
             Exception ex = Assert.Throws<Exception>(() => new PROMRDevice("PROMR-20200211"));
             Assert.Equal("PROMR-20200211 not available. ", ex.Message);
+            // The failed instance neither changes this one's serial nor, finalized, closes it.
+            Assert.True(device.IsAvailable);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.True(device.myMRDevice.IsOpen);
             device.Dispose();
             Assert.Null(device.myMRDevice);
         }

@@ -58,6 +58,9 @@ namespace Tests
             Assert.Equal(new[,] { { 1, 1 } }, rx.matrix_check);
             Assert.Equal(2u, rx.sample_count);
             Assert.Equal(0, Receive(rx));
+            _console.GiveEp6(new byte[] { 1 });
+            _tx.sendCommand(0);
+            Assert.Equal(0, rx.receiveSamples(1, 1000));
         }
 
         [Fact]
@@ -150,7 +153,7 @@ namespace Tests
             rx.DataReceived += (s, e) => received.Set();
             rx.Thread_receiveSamples();
 
-            _console.GiveEp6(new byte[USB_EP6_Size].Concat(Bytes(0x7FFF, 0x8000, 0xFFFF)).ToArray());
+            _console.GiveEp6(new byte[USB_EP6_Size].Concat(Bytes(0x7FFF, 0x8000, 0xFFFF)).Append((byte)1).ToArray());
             _tx.sendCommand(0);
             Assert.True(received.Wait(5000));
             Assert.Equal(USB_EP6_Size / 2 + 3, rx.data_raw.Length);
@@ -158,6 +161,29 @@ namespace Tests
             Assert.Equal(new[] { 1, 1, 0 }, Enumerable.Range(USB_EP6_Size / 2, 3).Select(i => rx.matrix_check_overflow[0, i]));
             Assert.Equal(2, rx.count_onReceived);
             rx.Dispose();
+        }
+
+        [Fact]
+        public void DataRequestWaitsForTheWorkersStep()
+        {
+            Receiver rx = Open(1, 1);
+            rx.PacketEnds = 99;
+            rx.Thread_receiveSamples();
+            Assert.True(rx.DataRequest());
+            rx.queueACQData.Enqueue(new ushort[8 << 20]);
+            rx.queuePacketCount.Enqueue(0);
+            rx.queuePacketEndReceived.Enqueue(false);
+            rx.DataReceivedDone();
+            // The worker decodes the packet while the next request waits for it.
+            Assert.True(rx.DataRequest());
+            Assert.Equal(1, rx.count_processLoopsData);
+            rx.DataReceivedDone();
+            rx.abortProcessThread = true;
+            Receiver._manualReset_ProcessLoop.Set();
+            Assert.True(rx.processThread.Join(5000));
+            // With the worker ended, a request returns at once.
+            Assert.True(rx.DataRequest());
+            rx.DataReceivedDone();
         }
 
         private const int USB_EP6_Size = LibUSB.USB_EP6.DefReadBufferSize;

@@ -21,8 +21,8 @@ namespace Tests
         private static ushort[] Reply(int length, ushort divisors = 0x0421, uint version = 20221129)
         {
             ushort[] s = new ushort[length];
-            s[3] = 0x0773; s[4] = 0x5940;   // 125,000,000 ticks
-            s[8] = 0x0EE6; s[9] = 0xB280;   // 250,000,000 ticks
+            s[3] = 0x0EE6; s[4] = 0xB280;   // maximum: 250,000,000 ticks
+            s[8] = 0x0773; s[9] = 0x5940;   // current: 125,000,000 ticks
             s[12] = 1500;
             s[15] = 600;
             s[24] = 341;
@@ -147,7 +147,7 @@ namespace Tests
                                         0x1234, 0x5678, 0xAAAA, 0x8000, 0xF103, 0x8001, 0xB004, 0x8000, 0xB004, 0x8000, 0xF103, 0x8000 },
                          _console.Words(WriteEndpointID.Ep04));
 
-            _console.GiveEp8(Bytes(1, 2, 3));
+            _console.GiveEp8(Bytes(1, 2, 3).Append((byte)9).ToArray());
             Assert.Equal(new ushort[] { 1, 2, 3 }, mon.Status_receiveStatus());
 
             _console.GiveEp8(Bytes(0, 0x1234));

@@ -156,6 +156,26 @@ namespace Tests
             Assert.True(SpinWait.SpinUntil(() => console.Ep2Writes.Count == 4, 5000));
             Assert.Equal(new ushort[] { 4, 5 }, console.Words(WriteEndpointID.Ep02).Skip(51));
 
+            // Threaded sends that wait for the flag each send their own commands once.
+            ushort[] first = { 7 };
+            ushort[] second = { 8 };
+            tx.Thread_sendCommandIsActive = true;
+            tx.Thread_sendCommand(ref first);
+            tx.Thread_sendCommand(ref second);
+            Thread.Sleep(50);
+            tx.Thread_sendCommandIsActive = false;
+            Assert.True(SpinWait.SpinUntil(() => console.Ep2Writes.Count == 6, 5000));
+            Assert.Equal(new ushort[] { 7, 8 }, console.Words(WriteEndpointID.Ep02).Skip(53).OrderBy(w => w));
+
+            // A send that times out waiting sends nothing and reports it.
+            tx.Thread_sendCommandTimeOut = 20;
+            tx.Thread_sendCommandIsActive = true;
+            tx.Thread_sendCommand(ref first);
+            Assert.True(SpinWait.SpinUntil(() => tx.Thread_ThreadState() == "Stopped", 5000));
+            Assert.Equal(new[] { 0, 1 }, new[] { tx.lastNumberOfCommandsSent, tx.breakCount });
+            Assert.Equal(6, console.Ep2Writes.Count);
+            tx.Thread_sendCommandIsActive = false;
+
             ushort[] list = { };
             tx.addCommandToArray(ref list, 0x0001_0002_0003_0004);
             Assert.Equal(new ushort[] { 1, 2, 3, 4 }, list);

@@ -1,5 +1,6 @@
 // Stand-in for LibUsbDotNet (not the real library): a handle on a plugged-in StandInDevice,
-// with the members that 001_Communication and 004_PDDevices call.
+// with the members that 001_Communication and 004_PDDevices call. Exit ends library use: it
+// closes every open handle.
 using System.Collections.Generic;
 using LibUsbDotNet.Info;
 using LibUsbDotNet.Main;
@@ -16,6 +17,7 @@ namespace LibUsbDotNet
     public class UsbDevice : IUsbDevice
     {
         public static bool ForceLibUsbWinBack = false;
+        private static readonly List<UsbDevice> _opened = new List<UsbDevice>();
 
         internal readonly StandInDevice StandIn;
         private bool _isOpen;
@@ -24,6 +26,7 @@ namespace LibUsbDotNet
         {
             StandIn = standIn;
             _isOpen = open;
+            if (open) lock (_opened) _opened.Add(this);
         }
 
         /// <summary>Every plugged-in stand-in device.</summary>
@@ -42,6 +45,11 @@ namespace LibUsbDotNet
 
         public static void Exit()
         {
+            lock (_opened)
+            {
+                foreach (UsbDevice device in _opened) device._isOpen = false;
+                _opened.Clear();
+            }
         }
 
         public bool IsOpen { get { return _isOpen; } }
@@ -49,6 +57,7 @@ namespace LibUsbDotNet
         public bool Close()
         {
             _isOpen = false;
+            lock (_opened) _opened.Remove(this);
             return true;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using LibUsbDotNet;
 using LibUsbDotNet.Info;
 using LibUsbDotNet.Main;
@@ -28,7 +29,12 @@ namespace Communication {
         /// </summary>
         private static int pid_m                = 0xffff;
 
-        private static string _devSerial        = "";
+        private string _devSerial               = "";
+
+        /// <summary>
+        /// Instances not yet finalized; UsbDevice.Exit waits for the last one.
+        /// </summary>
+        private static int liveDevices          = 0;
 
         /// <summary>
         /// This one finder is shared by every static and instance lookup, so all enumeration
@@ -68,6 +74,7 @@ namespace Communication {
 
             // ForceLibUsbWinBack is a static library setting, so it is set again before every
             // enumeration and open in this class.
+            Interlocked.Increment(ref liveDevices);
             UsbDevice.ForceLibUsbWinBack= doForceLibusb1;
             _devSerial = devSerial;
             ReInit(devSerial);
@@ -78,9 +85,10 @@ namespace Communication {
         /// </summary>
         ~PROMRDevice() 
         {
-            // UsbDevice.Exit is global to the library, so finalizing any one instance ends library
-            // use for all instances in the process.
-            UsbDevice.Exit();
+            // UsbDevice.Exit is global to the library, so only the last instance to be finalized
+            // ends library use.
+            if (Interlocked.Decrement(ref liveDevices) == 0)
+                UsbDevice.Exit();
         }
         #endregion
 
@@ -241,8 +249,7 @@ namespace Communication {
                     {
                         for (int i = 0; i < lstFoundDevices.Count; i++)
                         {
-                            // _devSerial is static, so with several instances this checks the
-                            // serial passed to the most recent ctor or ReInit.
+                            // _devSerial is the serial passed to this instance's ctor or ReInit.
                             if (lstFoundDevices[i].Device.Info.SerialString.Equals(_devSerial))
                             {
                                 return true;
@@ -324,15 +331,15 @@ namespace Communication {
 
                 int iret = 0;
 
-                if (commandBuffer.Length >= 2)
+                if (this.myMRDevice != null && commandBuffer.Length >= 2)
                 {
 
                     // The first two reply bytes form a big-endian value, e.g. 0x00,0x31 gives 49,
                     // and 49 - 48 > 0 returns true.
                     iret = (Int32)commandBuffer[0] * 256 + (Int32)commandBuffer[1];
                 }
-                // Only values above 48 count as done; short or failed replies leave iret at 0 and
-                // return false.
+                // Only values above 48 count as done; short replies, or no open device, leave iret
+                // at 0 and return false.
                 if (iret - 48 > 0)
                     bReturn = true;
 
@@ -576,7 +583,7 @@ namespace Communication {
                 return false;
             }
             // Open file and read data
-            BinaryReader br = new BinaryReader(new FileStream(filename, FileMode.Open));
+            BinaryReader br = new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read));
             byte[] buffer = new byte[br.BaseStream.Length];
             buffer = br.ReadBytes((int)br.BaseStream.Length);
             br.Close();
@@ -650,10 +657,13 @@ namespace Communication {
                     }
                     Wait(300);
 
-                    // On a failed bitstream write the writer is returned undisposed and the init
-                    // commands are skipped.
+                    // On a failed bitstream write the writer is disposed and the init commands are
+                    // skipped.
                     if (!bReturn)
+                    {
+                        MRUsbEPwriter.Dispose();
                         return bReturn;
+                    }
 
                     // Initial sequencer commands, 64 bit each
                     ulong[] initCommands = new ulong[] {

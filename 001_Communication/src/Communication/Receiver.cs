@@ -348,14 +348,15 @@ namespace Communication
         }
 
         /// <summary>
-        /// Lets the worker process one step, then blocks until it has finished. DataReceivedDone
-        /// must follow, or the worker waits on GetData forever.
+        /// Lets the worker process one step, then blocks until it has finished, or until the worker
+        /// has ended. DataReceivedDone must follow, or the worker waits on GetData forever.
         /// </summary>
         public bool DataRequest()
         {
+            _manualReset_DataReady.Reset();
             _manualReset_GetData.Reset();
             _manualReset_ProcessLoop.Set();
-            _manualReset_DataReady.WaitOne();
+            while (!_manualReset_DataReady.WaitOne(10) && processThread != null && processThread.IsAlive) { }
             return true;
         }
         public void DataReceivedDone()
@@ -1127,7 +1128,7 @@ namespace Communication
         /// </summary>
         public void extractArrayToFile(string filename, ushort[] data, int datalength)
         {
-            StreamWriter file = new StreamWriter(filename);
+            using StreamWriter file = new StreamWriter(filename);
             string valueHex = "";
             int newy = 0;
             int newx = 0;

@@ -430,9 +430,10 @@ namespace Communication
                         if (status_data.Length > 105)
                         {
                             // Three 16-bit words form a 48-bit tick count, scaled at 8 ns per
-                            // tick. For example, 125,000,000 ticks gives 1.0 s.
-                            mMeasurements.TR_CURRENT = (status_data[2] * Math.Pow(2, 32) + (status_data[3] * Math.Pow(2, 16) + status_data[4]))*SystemTimeResolution;
-                            mMeasurements.TR_MAX = (status_data[7] * Math.Pow(2, 32) + (status_data[8] * Math.Pow(2, 16) + status_data[9]))*SystemTimeResolution;
+                            // tick. For example, 125,000,000 ticks gives 1.0 s. The GET_TR_MAX
+                            // reply comes first, then the GET_TR_CURRENT reply.
+                            mMeasurements.TR_CURRENT = (status_data[7] * Math.Pow(2, 32) + (status_data[8] * Math.Pow(2, 16) + status_data[9]))*SystemTimeResolution;
+                            mMeasurements.TR_MAX = (status_data[2] * Math.Pow(2, 32) + (status_data[3] * Math.Pow(2, 16) + status_data[4]))*SystemTimeResolution;
                             // Two words form a 32-bit count scaled by 0.001. With the default
                             // divisor of 4, no further correction is applied.
                             mMeasurements.RUNTIME_CURRENT = (status_data[11] * 65536 + status_data[12]) * 0.001;
@@ -538,8 +539,8 @@ namespace Communication
                                 mMeasurements.RUNTIME_CURRENT = ((status_data[11] * 65536 + status_data[12]) * 0.001) * ((double)(mMeasurements.CLOCK_DIVISOR_SYS) / 4);
                                 mMeasurements.RUNTIME_FPGA = ((status_data[98] * 65536 + status_data[99]) * 0.001) * ((double)(mMeasurements.CLOCK_DIVISOR_SYS) / 4);
                                 mMeasurements.COMPLETE_TR = ((uint)(status_data[83] * 65536 + status_data[84])) * (1.0 / (1e9 / (2 * (mMeasurements.CLOCK_DIVISOR_SYS))));
-                                mMeasurements.TR_CURRENT = (status_data[2] * Math.Pow(2, 32) + (status_data[3] * Math.Pow(2, 16) + status_data[4])) * (1.0 / (1e9 / (2 * (mMeasurements.CLOCK_DIVISOR_SYS))));
-                                mMeasurements.TR_MAX = (status_data[7] * Math.Pow(2, 32) + (status_data[8] * Math.Pow(2, 16) + status_data[9])) * (1.0 / (1e9 / (2 * (mMeasurements.CLOCK_DIVISOR_SYS))));
+                                mMeasurements.TR_CURRENT = (status_data[7] * Math.Pow(2, 32) + (status_data[8] * Math.Pow(2, 16) + status_data[9])) * (1.0 / (1e9 / (2 * (mMeasurements.CLOCK_DIVISOR_SYS))));
+                                mMeasurements.TR_MAX = (status_data[2] * Math.Pow(2, 32) + (status_data[3] * Math.Pow(2, 16) + status_data[4])) * (1.0 / (1e9 / (2 * (mMeasurements.CLOCK_DIVISOR_SYS))));
                             }
                             // This is the only place where ERRORS returns to 0 and isConfigured
                             // becomes true.

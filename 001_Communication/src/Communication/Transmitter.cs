@@ -18,7 +18,7 @@ namespace Communication
 		private bool _sentDone = false;
 		private int _dataToSent;
 		private ushort[] _commands;
-		private bool _Thread_sendCommandIsActive = false;
+		private int _Thread_sendCommandIsActive = 0;
 
 		public int lastNumberOfCommandsSent;
 		public int breakCount;
@@ -103,22 +103,25 @@ namespace Communication
 			CopyCommands(ref command);			
 			sendThread = new Thread(Thread_send);
 			sendThread.Priority = ThreadPriority.Highest;
-			sendThread.Start();
+			sendThread.Start(_commands);
 		}
 		public bool Thread_sendCommandIsActive
 		{
-			get {return _Thread_sendCommandIsActive;}
-			set {_Thread_sendCommandIsActive = value;}
+			get {return _Thread_sendCommandIsActive != 0;}
+			set {_Thread_sendCommandIsActive = value ? 1 : 0;}
 		}
 
-		private void Thread_send()
+		private void Thread_send(object commands)
 		{			
+			ushort[] threadCommands = (ushort[])commands;
 			DateTime startTime = DateTime.Now;			
 			TimeSpan deltaTime = (DateTime.Now - startTime);
 
 			// Polls every 10 ms while another send holds the flag, and gives up after
-			// Thread_sendCommandTimeOut ms. breakCount stops rising at 1000.
-			while(_Thread_sendCommandIsActive)
+			// Thread_sendCommandTimeOut ms. breakCount stops rising at 1000. Taking the flag is
+			// one atomic step, so only one send holds it.
+			bool isFree = Interlocked.CompareExchange(ref _Thread_sendCommandIsActive, 1, 0) == 0;
+			while(!isFree)
 			{
 				Thread.Sleep(10);
 
@@ -135,23 +138,23 @@ namespace Communication
 						break;
 					}
 				}
+				isFree = Interlocked.CompareExchange(ref _Thread_sendCommandIsActive, 1, 0) == 0;
 			}
 
-			if(_Thread_sendCommandIsActive == false)
+			if(isFree)
 			{				
-				_Thread_sendCommandIsActive = true;
-
 				lastTXStart = System.DateTime.Now;
-				lastNumberOfCommandsSent = sendCommand_matlab(ref _commands);
+				lastNumberOfCommandsSent = sendCommand_matlab(ref threadCommands);
 				lastTXEnd = System.DateTime.Now;
 
-				_Thread_sendCommandIsActive = false;
+				_Thread_sendCommandIsActive = 0;
 			}
 			else
 			{
-				// Reached only when the wait ended by timeout with the flag still set. The
-				// exception is raised on the send thread, not on the caller's thread.
-				throw new System.ArgumentException("Thread_send timeout.");
+				// Reached only when the wait ended by timeout with the flag still set. Nothing is
+				// sent, which lastNumberOfCommandsSent 0 and breakCount report, because an
+				// exception on the send thread would end the process.
+				lastNumberOfCommandsSent = 0;
 			}
 		}
 
@@ -164,8 +167,8 @@ namespace Communication
 
 		public String Thread_ThreadState()
 		{
-			// sendThread stays null until the first Thread_sendCommand.
-			return sendThread.ThreadState.ToString();
+			// sendThread stays null until the first Thread_sendCommand, which counts as unstarted.
+			return sendThread == null ? ThreadState.Unstarted.ToString() : sendThread.ThreadState.ToString();
 		}
 
 		private int sendCommand_matlab(ref ushort[] command)

@@ -162,8 +162,7 @@ namespace LibUSB
             rec8_done = false;
             rec8_index += args.Count;
             // The array is resized to match the chunk, so receivedData always holds exactly the
-            // last chunk. An odd byte count leaves the last byte out of the array, yet the loop
-            // still reads it.
+            // last chunk. An odd byte count leaves the last byte out.
             if (_receivedDataEvent.Length * 2 != args.Count)
             {
                 _receivedDataEvent = new ushort[args.Count / 2];
@@ -171,7 +170,7 @@ namespace LibUSB
 
             int ib = 0;
             int iw = 0;
-            while (ib < args.Count)
+            while (ib + 1 < args.Count)
             {
                 // Little-endian: byte ib is the low byte and byte ib+1 the high byte.
                 _receivedDataEvent[iw] = (ushort)(((0xff & args.Buffer[ib + 1]) << 8) | args.Buffer[ib]);
@@ -263,13 +262,13 @@ namespace LibUSB
         //################################################
         private void toUshort(ref ushort[] words, ref byte[] bytes, int anzahl)
         {
-            // Reuses or resizes the caller's array to exactly anzahl/2 words. anzahl must be even,
-            // or the last pair reads past the data.
+            // Reuses or resizes the caller's array to exactly anzahl/2 words. An odd anzahl leaves
+            // the last byte out.
             Array.Resize(ref words, anzahl / 2);
 
             int ib = 0;
             int iw = 0;
-            while (ib < anzahl)
+            while (ib + 1 < anzahl)
             {
                 words[iw] = (ushort)(((0xff & bytes[ib + 1]) << 8) | bytes[ib]);
                 ib = ib + 2;

@@ -164,7 +164,7 @@ namespace LibUSB
 
             int ib = 0;
             int iw = 0;
-            while (ib < anzahl)
+            while (ib + 1 < anzahl)
             {
                 words[iw] = (ushort)(((0xff & bytes[ib + 1]) << 8) | bytes[ib]);
                 ib = ib + 2;
