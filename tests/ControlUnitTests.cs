@@ -179,6 +179,22 @@ namespace Tests
         }
 
         [Fact]
+        public void GradientStepAtEqualTimes()
+        {
+            Pulsprogramm p = new Pulsprogramm();
+            Gradient g = new Gradient(3);
+            g.Times = new[] { 0, 10e-6, 10e-6 };
+            g.Amplitudes = new double[] { 0, 1000, 2000 };
+            p.createGradients(ref g);
+            Assert.Equal(new ulong[]
+            {
+                0x7000_0000_0000_0000, 0x7001_0000_0000_03E8, 0x7002_0000_0000_07D0,
+                0x7400_0000_0000_0000, 0x7401_0000_0000_04E2, 0x7402_0000_0000_04E2,
+                0x7800_0000_0064_0000, 0x7801_0000_0000_0000, 0x7802_0000_0000_0000,
+            }, p.getCommandArrayU64());
+        }
+
+        [Fact]
         public void GradientErrors()
         {
             Pulsprogramm p = new Pulsprogramm();
@@ -284,6 +300,16 @@ namespace Tests
             Assert.Equal(2 * first, p.commandArrayU64.Length);
             Assert.Equal(new ulong[] { 0, 7 }, p.getCommandArrayU64().Skip(first));
             Assert.Equal(Start, p.commandArrayU64[0]);
+
+            // Room for one copy but not for two.
+            Pulsprogramm twice = new Pulsprogramm();
+            ulong[] fill = new ulong[first - 3];
+            twice.addCommandArray(ref fill, fill.Length, ref starts);
+            Pulsprogramm two = new Pulsprogramm();
+            two.addCommand(Start);
+            two.addCommand(7);
+            twice.addPulsprogramm(ref two, 2);
+            Assert.Equal(new ulong[] { Start, 7, Start, 7 }, twice.getCommandArrayU64().Skip(first - 3));
         }
 
         [Fact]
@@ -345,6 +371,9 @@ namespace Tests
             HFPulses untouched = part;
             pulses.extractPulses(ref part, 2, 2);
             Assert.Same(untouched, part);
+            pulses.extractPulses(ref part, 2, 1);
+            Assert.Equal(new[] { 2 }, part.AddChannel);
+            Assert.Equal(2, part.adressOffset);
             // Rounding and truncating frequency words.
             Assert.Equal(343597384 * 125e6 / 4294967296, pulses.calcRealFrequency(10e6));
             Assert.Equal(343597383 * 125e6 / 4294967296, new HFAcquisition(1).calcRealFrequency(10e6));
@@ -367,6 +396,9 @@ namespace Tests
             ushort[] registers = p.getCommandArrayU64().Select(w => (ushort)(w >> 48)).ToArray();
             Assert.Equal(new ushort[] { 0x1001, 0x1002 }, registers.Where(r => r >> 8 == 0x10));
             Assert.Equal(new ushort[] { 0x1801, 0x1802 }, registers.Where(r => r >> 8 == 0x18));
+            acq.extractAcquisitions(ref windows, 2, 1);
+            Assert.Equal(new[] { 0 }, windows.DataMode);
+            Assert.Equal(2, windows.adressOffset);
 
             Gradient g = new Gradient(3);
             double[] times = { 0, 1e-3 };
@@ -378,7 +410,9 @@ namespace Tests
             Assert.Equal(6, g.Amplitudes[2]);
             Gradient gpart = new Gradient(1);
             g.extractGradients(ref gpart, 1, 2);
-            Assert.Equal(1, gpart.Gradpoints);
+            Assert.Equal(new double[] { 1e-3, 270 }, gpart.Times);
+            g.extractGradients(ref gpart, 2, 2);
+            Assert.Equal(1, gpart.adressOffset);
             g.extractGradients(ref gpart, 0, 2);
             Assert.Equal(new double[] { 5, 6 }, gpart.Amplitudes);
             double[] tooLong = new double[4];

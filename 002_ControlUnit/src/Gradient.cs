@@ -144,10 +144,9 @@ namespace ControlUnit
         /// <param name="length">length of sample being extracted</param>
         public void extractGradients(ref Gradient grad_extracted, int index, int length)
         {
-            // Unlike HFAcquisition and HFPulses, the bound is strict, so a block ending exactly at
-            // the last point is not extracted. On a bad range nothing happens and the target is
-            // left unchanged.
-            if ((length >= 2) && (index + length < Gradpoints))
+            // As in HFAcquisition and HFPulses, the bound is inclusive, so a block may end at the
+            // last point. On a bad range nothing happens and the target is left unchanged.
+            if ((length >= 2) && (index + length <= Gradpoints))
             {
                 // A target of the wrong size is replaced, and the caller sees the new object
                 // through ref. A null target throws.

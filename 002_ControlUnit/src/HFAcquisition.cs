@@ -273,9 +273,9 @@ namespace ControlUnit
         /// <param name="length">length of sample </param>
         public void extractAcquisitions(ref HFAcquisition windows_extracted, int index, int length)
         {
-            // The bound is inclusive, so a block may end at the last window. Invalid ranges are
-            // ignored and the target is left as it was.
-            if ((length >= 2) && (index + length <= windowCount))
+            // The bound is inclusive, so a block may end at the last window, and a block may hold
+            // one window. Invalid ranges are ignored and the target is left as it was.
+            if ((length >= 1) && (index + length <= windowCount))
             {
                 // A target of the wrong size is replaced with a fresh one through ref. Only the
                 // per-window arrays and adressOffset are copied; Preamplifier, fPowerSync and the

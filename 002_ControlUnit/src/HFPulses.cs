@@ -236,9 +236,9 @@ namespace ControlUnit
         /// <param name="length">length of sample being extracted</param>
         public void extractPulses(ref HFPulses pulses_extracted, int index, int length)
         {
-            // The bound is inclusive. Invalid ranges leave the target unchanged, with no
-            // exception.
-            if ((length >= 2) && (index + length <= pulseCount))
+            // The bound is inclusive, and a block may hold one pulse. Invalid ranges leave the
+            // target unchanged, with no exception.
+            if ((length >= 1) && (index + length <= pulseCount))
             {
                 // A target of the wrong size is replaced through ref. PulseOffset, BlankAfter and
                 // the mode flags are not copied and keep their defaults.

@@ -1098,12 +1098,12 @@ namespace ControlUnit
         }
 
         /// <summary>
-        /// Appends num copies. The capacity check counts only one copy, so with num greater than 1
-        /// the copy can run past the end of the array. The start indices are not carried over.
+        /// Appends num copies. The capacity check counts all num copies. The start indices are not
+        /// carried over.
         /// </summary>
         public void addPulsprogramm(ref Pulsprogramm ppg, int num)
         {
-            int newCC = _commandCountU64 + ppg.commandCountU64;
+            int newCC = _commandCountU64 + num * ppg.commandCountU64;
 
             if (newCC > commandArrayU64.Length)
             {
@@ -1593,7 +1593,7 @@ namespace ControlUnit
                 }
             }
             min_index_fPowerSync = i;
-            min_count_fPowerSync = i + minCount;
+            min_count_fPowerSync = i;
         }
         
         /// <summary>
@@ -1725,7 +1725,8 @@ namespace ControlUnit
         /// </summary>
         private void calcRetiming(int clockdiv)
         {
-            double def = 8.0;
+            // The default is the kept divisor's tick, so a rejected divisor changes nothing.
+            double def = (double)_clockDivisor * 2;
             reTimingSYS = def;
             reTimingADC = def;
             reTimingDAC = def;
@@ -2236,8 +2237,8 @@ namespace ControlUnit
                 amp_diff = (double)amplitudes[(i + 1)] - (double)amplitudes[i];
                 time_diff = ((double)times[(i + 1)] - times[i]) * fclk4c;
                 // Example: a step of 1000 over 10 µs at 1 MHz spans 10 updates, giving round(100 *
-                // 65536) = 6553600. Two equal times divide by zero and produce an infinite slope.
-                steigung[i] = (int)Math.Round(amp_diff / (time_diff) * 65536);
+                // 65536) = 6553600. Two equal times make a step, with slope 0 and no offset.
+                steigung[i] = time_diff == 0 ? 0 : (int)Math.Round(amp_diff / (time_diff) * 65536);
 
                 tick_time[i] = (UInt64)Math.Round(times[i] / reTimingSYS * 1E9);
                 tick_time_tprep[i] = (UInt64)(Math.Round(times[(i + 1)] / reTimingSYS * 1E9) - (UInt64)Math.Round(times[i] / reTimingSYS * 1E9));
@@ -2245,7 +2246,7 @@ namespace ControlUnit
 
                 // Amplitude that the ramp gains between the actual time and its time rounded up to
                 // the interval, added so the rounded start stays on the line.
-                OffsetDurchSteigung[i] = ((double)t_diff - (double)tick_time[i]) * (amp_diff / (double)tick_time_tprep[i]);
+                OffsetDurchSteigung[i] = tick_time_tprep[i] == 0 ? 0 : ((double)t_diff - (double)tick_time[i]) * (amp_diff / (double)tick_time_tprep[i]);
             }
             steigung[times.Length - 1] = 0;
             OffsetDurchSteigung[times.Length - 1] = 0;
@@ -2294,13 +2295,13 @@ namespace ControlUnit
 
         }
         /// <summary>
-        /// Reads bits 13..14 of the 32-character binary string as the channel. The digits are
-        /// parsed as decimal, so channel 2 ("10") shows as 10.
+        /// Reads bits 13..14 of the 32-character binary string as the channel, so channel 2 ("10")
+        /// shows as 2.
         /// </summary>
         private static string getReceiver(uint data)
         {
             string binCon = Convert.ToString((long)data, 2).PadLeft(32, '0');
-            int vrx = Convert.ToInt16(binCon.Substring(13, 2));
+            int vrx = Convert.ToInt16(binCon.Substring(13, 2), 2);
             int power = Convert.ToInt16(binCon.Substring(16, 16), 2);
 
             return "Channel: " + vrx.ToString() +" Value: " + power.ToString();
