@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -64,6 +65,22 @@ namespace Tests
             Exception ex = Assert.Throws<Exception>(() => unit.InitByMacAddress("b8-27-eb-00-00-00"));
             Assert.Equal("No matching device available.", ex.Message);
             unit.Dispose();
+
+            // A port listed first that is no working serial device is skipped.
+            Directory.CreateDirectory("/sys/class/tty/ttyDEAD0/device/tty");
+            File.CreateSymbolicLink("/dev/ttyDEAD0", "/dev/null");
+            try
+            {
+                Assert.Equal("/dev/ttyDEAD0", unit.getPortNames()[0]);
+                unit.InitByMacAddress(Mac);
+                Assert.Equal(ControlUnit, unit.ComPort_Name);
+                unit.Dispose();
+            }
+            finally
+            {
+                File.Delete("/dev/ttyDEAD0");
+                Directory.Delete("/sys/class/tty/ttyDEAD0", true);
+            }
         }
 
         [Fact]

@@ -66,13 +66,15 @@ namespace PDSerialPort
           string pathRef = @"SYSTEM\CurrentControlSet\Enum\FTDIBUS\VID_0403+PID_6014+PD-ControlA\0000\Device Parameters";
 
           // Tries the 64-bit registry view first and falls back to the 32-bit view when the key is
-          // not found there.
-          picoKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-          picoKey = picoKey.OpenSubKey(pathRef, false);
+          // not found there. Each key is closed once it has been read.
+          RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+          picoKey = baseKey.OpenSubKey(pathRef, false);
+          baseKey.Close();
           if (picoKey == null)
           {
-            picoKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            picoKey = picoKey.OpenSubKey(pathRef, false);
+            baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+            picoKey = baseKey.OpenSubKey(pathRef, false);
+            baseKey.Close();
           }
 
           if (picoKey != null)
@@ -80,6 +82,7 @@ namespace PDSerialPort
             // If the PortName value is missing, ToString throws and the catch below resets the
             // name to "NA".
             ComPort_Name = picoKey.GetValue("PortName").ToString();
+            picoKey.Close();
           }
         }
       }
@@ -104,9 +107,16 @@ namespace PDSerialPort
       for (int i = 0; i < ports.Length; i++)
       {
         // Every port in turn is opened and sent a command; the last port tried stays open only
-        // when its reply matches.
-        InitByComPortName(ports[i]);
-        WriteAndRead("getMac:");
+        // when its reply matches. A port that cannot be opened or does not answer is skipped.
+        try
+        {
+          InitByComPortName(ports[i]);
+          WriteAndRead("getMac:");
+        }
+        catch (Exception)
+        {
+          rxResult = "";
+        }
         // The match ignores case, so "AB-CD" and "ab-cd" are treated as the same address.
         if (rxResult.ToLower().Equals(mac.ToLower()))
         {
