@@ -35,6 +35,12 @@ namespace Tests
 
             ArgumentException ex = Assert.Throws<ArgumentException>(() => lift.Init("/dev/ttyNONE"));
             Assert.Equal("PortName '/dev/ttyNONE' not available.", ex.Message);
+
+            // A port that fails to open leaves the lift free for the next Init.
+            WithDeadPort(() => Assert.ThrowsAny<Exception>(() => lift.Init(DeadPort)));
+            lift.Init(Lift);
+            Assert.Equal("down", lift.WriteAndRead("down\r"));
+            lift.Dispose();
         }
 
         [Fact]
@@ -67,18 +73,29 @@ namespace Tests
             unit.Dispose();
 
             // A port listed first that is no working serial device is skipped.
-            Directory.CreateDirectory("/sys/class/tty/ttyDEAD0/device/tty");
-            File.CreateSymbolicLink("/dev/ttyDEAD0", "/dev/null");
-            try
+            WithDeadPort(() =>
             {
-                Assert.Equal("/dev/ttyDEAD0", unit.getPortNames()[0]);
+                Assert.Equal(DeadPort, unit.getPortNames()[0]);
                 unit.InitByMacAddress(Mac);
                 Assert.Equal(ControlUnit, unit.ComPort_Name);
                 unit.Dispose();
+            });
+        }
+
+        private const string DeadPort = "/dev/ttyDEAD0";
+
+        /// <summary>Lists one more port, with no serial device behind it, while the action runs.</summary>
+        private static void WithDeadPort(Action action)
+        {
+            Directory.CreateDirectory("/sys/class/tty/ttyDEAD0/device/tty");
+            File.CreateSymbolicLink(DeadPort, "/dev/null");
+            try
+            {
+                action();
             }
             finally
             {
-                File.Delete("/dev/ttyDEAD0");
+                File.Delete(DeadPort);
                 Directory.Delete("/sys/class/tty/ttyDEAD0", true);
             }
         }

@@ -47,6 +47,10 @@ namespace PDLift{
                         catch(UnauthorizedAccessException ex) {
                             throw new UnauthorizedAccessException(ex.Message);
                         }
+                        finally {
+                            // A port that failed to open is dropped, so a later Init tries again.
+                            if(!ComPort.IsOpen) Dispose();
+                        }
                     }
                 }
             }
@@ -69,6 +73,10 @@ namespace PDLift{
                         }
                         catch(UnauthorizedAccessException ex) {
                             throw new UnauthorizedAccessException(ex.Message);
+                        }
+                        finally {
+                            // A port that failed to open is dropped, so a later Init tries again.
+                            if(!ComPort.IsOpen) Dispose();
                         }
                     }
                 }
