@@ -32,8 +32,15 @@ namespace PDDevices
                     // check PID of device is the same as one of the SOLVARIO ones
                     if ((Devices[j].Pid == pid_l) || (Devices[j].Pid == pid_m))
                     {
-                        all_short_SN[i] = (Devices[j].Device.Info.SerialString);
-                        i++;
+                        // Device opens a handle, or gives null when the open fails; the handle is
+                        // closed once the serial has been read.
+                        UsbDevice device = Devices[j].Device;
+                        if (device != null)
+                        {
+                            all_short_SN[i] = (device.Info.SerialString);
+                            device.Close();
+                            i++;
+                        }
                     }
                 }
                 // Copying to an exact-length array drops the unused slots.
