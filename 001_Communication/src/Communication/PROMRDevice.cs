@@ -72,9 +72,9 @@ namespace Communication {
         public PROMRDevice(string devSerial)   
         {
 
+            Interlocked.Increment(ref liveDevices);
             // ForceLibUsbWinBack is a static library setting, so it is set again before every
             // enumeration and open in this class.
-            Interlocked.Increment(ref liveDevices);
             UsbDevice.ForceLibUsbWinBack= doForceLibusb1;
             _devSerial = devSerial;
             ReInit(devSerial);
