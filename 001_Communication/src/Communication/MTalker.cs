@@ -57,8 +57,7 @@ namespace Communication
         /// <param name="devSerial">Device serial</param>
         public MTalker(String devSerial ) // intialization of the talker class
         {
-            int clockDiv = 4;
-            Init(devSerial, clockDiv);
+            Init(devSerial, 4);
 
         }
 

@@ -5,6 +5,7 @@ using System.Threading;
 using LibUsbDotNet;
 using LibUsbDotNet.Info;
 using LibUsbDotNet.Main;
+using ControlUnit;
 
 namespace Communication {
     /// <summary>
@@ -210,8 +211,6 @@ namespace Communication {
             {
                 UsbDevice.ForceLibUsbWinBack = doForceLibusb1;
 
-                bool isAvailable = false;
-
                 // Enumerate all UsbDevices
                 UsbRegDeviceList lstFoundDevices = UsbDevice.AllLibUsbDevices.FindAll(MyUsbFinder);
 
@@ -230,7 +229,7 @@ namespace Communication {
                         }
                     }
                 }
-                return isAvailable;
+                return false;
             }
             /// <summary>
             /// Check if currently initializised device is still attached to the USB of the PC.
@@ -240,8 +239,6 @@ namespace Communication {
             {
                 get
                 {
-                    bool isAvailable = false;
-
                     // Enumerate all UsbDevices
                     UsbRegDeviceList lstFoundDevices = UsbDevice.AllLibUsbDevices.FindAll(MyUsbFinder);
 
@@ -256,7 +253,7 @@ namespace Communication {
                             }
                         }
                     }
-                    return isAvailable;
+                    return false;
                 }
             }
 
@@ -327,7 +324,7 @@ namespace Communication {
             {
                 bool bReturn = false;
 
-                byte[] commandBuffer = SendVendorCommand(0xb8);
+                byte[] commandBuffer = SendVendorCommand(FX2Commands.DEV_GET_DONE);
 
                 int iret = 0;
 
@@ -336,7 +333,7 @@ namespace Communication {
 
                     // The first two reply bytes form a big-endian value, e.g. 0x00,0x31 gives 49,
                     // and 49 - 48 > 0 returns true.
-                    iret = (Int32)commandBuffer[0] * 256 + (Int32)commandBuffer[1];
+                    iret = commandBuffer[0] * 256 + commandBuffer[1];
                 }
                 // Only values above 48 count as done; short replies, or no open device, leave iret
                 // at 0 and return false.
@@ -348,7 +345,7 @@ namespace Communication {
 
             public string FPGAPowerOff()
             {
-            byte[] commandBuffer = SendVendorCommand(0xc5);
+            byte[] commandBuffer = SendVendorCommand(FX2Commands.DEV_POWER_OFF);
 
             string retString = "";
             if (commandBuffer.Length >= 3)
@@ -361,7 +358,7 @@ namespace Communication {
         }
             public string FPGAPowerOn()
             {
-            byte[] commandBuffer = SendVendorCommand(0xc4);
+            byte[] commandBuffer = SendVendorCommand(FX2Commands.DEV_POWER_ON);
 
             string retString = "";
             if (commandBuffer.Length >= 2)
@@ -372,7 +369,7 @@ namespace Communication {
         }
             public string FPGAReset()
             {
-            byte[] commandBuffer = SendVendorCommand(0xcf);
+            byte[] commandBuffer = SendVendorCommand(FX2Commands.RESET_FPGA);
 
             string retString = "";
             if (commandBuffer.Length >= 4)
@@ -386,7 +383,7 @@ namespace Communication {
         }
             public string FPGAFifoMode()
             {
-            byte[] commandBuffer = SendVendorCommand(0xcd);
+            byte[] commandBuffer = SendVendorCommand(FX2Commands.DEV_FIFO_MODE_16BIT);
 
             string retString = "";
             if (commandBuffer.Length >= 2)
@@ -584,8 +581,7 @@ namespace Communication {
             }
             // Open file and read data
             BinaryReader br = new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read));
-            byte[] buffer = new byte[br.BaseStream.Length];
-            buffer = br.ReadBytes((int)br.BaseStream.Length);
+            byte[] buffer = br.ReadBytes((int)br.BaseStream.Length);
             br.Close();
 
             // Bytes read from a file are always bit-reversed before upload.
@@ -627,13 +623,13 @@ namespace Communication {
 
                     // Order matters: power off, power on, then ProgB with the set pauses, and only
                     // then the bitstream write.
-                    this.SendVendorCommand(0xc5, 0); // power off
+                    this.SendVendorCommand(FX2Commands.DEV_POWER_OFF, 0); // power off
 
                     Wait(PauseAfterPowerOff);
-                    this.SendVendorCommand(0xc4, 0); // power on
+                    this.SendVendorCommand(FX2Commands.DEV_POWER_ON, 0); // power on
 
                     Wait(PauseAfterPowerOn );
-                    this.SendVendorCommand(0xb7, 0); // ProgB - Reset the configuration machine
+                    this.SendVendorCommand(FX2Commands.DEV_PROG, 0); // ProgB - Reset the configuration machine
 
                     Wait(PauseAfterProgB);
 
@@ -646,14 +642,14 @@ namespace Communication {
 
                     Wait(10);
 
-                    this.SendVendorCommand(0xcd, 0);
+                    this.SendVendorCommand(FX2Commands.DEV_FIFO_MODE_16BIT, 0);
 
                     Wait(10);
                     // Command 0xCE is sent only when the serial-derived firmware number is at
                     // least 20200211.
                     if (USBFirmwareVersion >= 20200211) // new fw
                     {
-                        this.SendVendorCommand(0xCE, 1);
+                        this.SendVendorCommand(FX2Commands.DEV_INFO, 1);
                     }
                     Wait(300);
 
@@ -674,17 +670,15 @@ namespace Communication {
 
                     // Split each command into four 16 bit words, highest word first
                     ushort[] commandWords = new ushort[initCommands.Length * 4];
-                    uint highWord = 0;
                     byte[] commandBytes;
                     for (int i = 0; i < initCommands.Length; i++)
                     {
                         // Each 64-bit command becomes four 16-bit words, highest first;
                         // 0xFA01000000000A00 gives FA01, 0000, 0000, 0A00.
-                        highWord = (uint)((0xFFFF000000000000 & initCommands[i]) >> 48);
                         commandWords[i * 4 + 3] = (ushort)(initCommands[i] & 0xFFFF);
                         commandWords[i * 4 + 2] = (ushort)((initCommands[i] & 0xFFFF0000) >> 16);
                         commandWords[i * 4 + 1] = (ushort)((initCommands[i] & 0xFFFF00000000) >> 32);
-                        commandWords[i * 4] = (ushort)highWord;
+                        commandWords[i * 4] = (ushort)((0xFFFF000000000000 & initCommands[i]) >> 48);
                     }
 
                     // Each word is sent low byte first
@@ -759,12 +753,12 @@ namespace Communication {
             if (on)
             {
                 Wait(10); // Wait 10ms before powering on the board
-                return this.SendVendorCommand(0xc4, 0);
+                return this.SendVendorCommand(FX2Commands.DEV_POWER_ON, 0);
             }
             else
             {
                 Wait(10); // Wait 10ms before powering off the board
-                return this.SendVendorCommand(0xc5, 0);
+                return this.SendVendorCommand(FX2Commands.DEV_POWER_OFF, 0);
             }
         }
 
@@ -779,12 +773,12 @@ namespace Communication {
             if (on)
             {
                 WaitSta(10); // Wait 10ms before powering on the board
-                return PROMRDevice.SendVendorCommand(devSerial, 0xc4, 0);
+                return PROMRDevice.SendVendorCommand(devSerial, FX2Commands.DEV_POWER_ON, 0);
             }
             else
             {
                 WaitSta(10); // Wait 10ms before powering off the board
-                return PROMRDevice.SendVendorCommand(devSerial, 0xc5, 0);
+                return PROMRDevice.SendVendorCommand(devSerial, FX2Commands.DEV_POWER_OFF, 0);
             }
         }
 

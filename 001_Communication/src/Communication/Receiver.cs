@@ -103,7 +103,7 @@ namespace Communication
         /// Selects the packet format: 20221129 is the current packed layout, 20190123 the legacy
         /// layout, and 4 raw 16-bit samples.
         /// </summary>
-        public int recMode = 20221129;
+        public int recMode = ReceiveMode.FPGA_Firmware_20221129;
 
 
         public bool LOOK_UP_READY = false;
@@ -295,7 +295,7 @@ namespace Communication
             ushort[] receiveData = new ushort[samples * 128 / 16];
             int returnValue = usb.receiveSamplesCyUSB(ref receiveData, samples, timeout);
             makeDoubleOutOf128bit(receiveData);
-            return (returnValue);
+            return returnValue;
         }
 
         public int count_PacketEnd
@@ -340,7 +340,7 @@ namespace Communication
                 ushort[] tempArrayUshort = new ushort[usb.receivedData.Length];
                 Array.Copy(usb.receivedData, tempArrayUshort, tempArrayUshort.Length);
                 queueACQData.Enqueue(tempArrayUshort);
-                queuePacketCount.Enqueue((int) usb.count_PacketEnd);
+                queuePacketCount.Enqueue(usb.count_PacketEnd);
                 queuePacketEndReceived.Enqueue(usb.rec8_done);
                 _manualReset_ProcessLoop.Set();
             }
@@ -635,7 +635,7 @@ namespace Communication
                 initValues = false;
                 debugIndex = 0;
             }
-            if (recMode != 4 && acq_data.Length != 0)
+            if (recMode != ReceiveMode.RawData && acq_data.Length != 0)
             {
                 double decimator_scaling = 1.0;
                 double shiftedValueA;
@@ -667,7 +667,7 @@ namespace Communication
                             }
                         }
                     }
-                    if (recMode == 20221129)
+                    if (recMode == ReceiveMode.FPGA_Firmware_20221129)
                     {
                         // Each record is 8 words; the loop stops 7 words short of the end so that
                         // reading acq_data[i + 7] stays inside the buffer. A trailing partial
@@ -685,7 +685,7 @@ namespace Communication
                             if (timestampInformation == 1 && (datamode == 4 || datamode == 5 || datamode == 6 || datamode == 7))
                             {
                                 // timestamp in packet
-                                n = (int) (((acq_data[i] & 0xFF) << 4) + ((0xFF00 & acq_data[i + 1]) >> 8));
+                                n = ((acq_data[i] & 0xFF) << 4) + ((0xFF00 & acq_data[i + 1]) >> 8);
                                 // The 12-bit row index n comes from the low byte of word 0 and the
                                 // high byte of word 1. For example, word0 = 0x8403 and word1 =
                                 // 0x2500 give n = (0x03 << 4) + 0x25 = 85.
@@ -711,7 +711,7 @@ namespace Communication
                                         // cell of the 3x3 table. Any value of 3 or more aborts
                                         // decoding with an exception that propagates out of the
                                         // process thread.
-                                        int a = (ushort) ((0xF0 & acq_data[i + 1]) >> 4);
+                                        int a = (0xF0 & acq_data[i + 1]) >> 4;
                                         int b = (0x0F & acq_data[i + 1]);
                                         if (b >= 3 || a >= 3)
                                         {
@@ -734,8 +734,8 @@ namespace Communication
                             else
                             {
                                 // normal ACQ data
-                                originaly = (int) (((acq_data[i] & 0xFF) << 4) + ((0xF000 & acq_data[i + 1]) >> 12));
-                                originalx = (int) (0xFFF & acq_data[i + 1]);
+                                originaly = ((acq_data[i] & 0xFF) << 4) + ((0xF000 & acq_data[i + 1]) >> 12);
+                                originalx = 0xFFF & acq_data[i + 1];
                                 // The xx and yy counters extend the 12-bit indices past 4095. A
                                 // change of row resets xx. A column wrap from 0xFFF to 0 within
                                 // the same row increments it. A value of -1 marks a completed row
@@ -931,7 +931,7 @@ namespace Communication
                             }
                         }
                     }
-                    else if (recMode == 20190123)
+                    else if (recMode == ReceiveMode.FPGA_Firmware_20190123)
                     {
                         // The legacy format uses 16-bit row and column words, and 8-word records
                         // stepped by i += 7 plus i++. Timestamps and data modes do not exist in
@@ -939,8 +939,8 @@ namespace Communication
                         for (int i = 0; i < acq_data.Length - 7; i += 7, i++)
                         {
                             // normal ACQ data
-                            originaly = (int) (acq_data[i]);
-                            originalx = (int) (acq_data[i + 1]);
+                            originaly = acq_data[i];
+                            originalx = acq_data[i + 1];
                             if (lasty != originaly)
                             {
                                 xx = 0;
@@ -1009,7 +1009,7 @@ namespace Communication
                     }
                 }
             }
-            else if (recMode != 4 && acq_data.Length == 0)
+            else if (recMode != ReceiveMode.RawData && acq_data.Length == 0)
             {
                 // An empty packet can still carry the packet-end flag, so completion is checked
                 // here against the state left by earlier packets. With no rows at all, the end
@@ -1057,12 +1057,10 @@ namespace Communication
                     // matrix_check_overflow is replaced by a 1xN overflow row, and the lists are
                     // emptied for the next acquisition.
                     sample_count = (uint) raw_data_list.Count;
-                    data_raw = new short[raw_data_list.Count];
                     data_raw = raw_data_list.ToArray();
                     raw_data_list.Clear();
                     matrix_check_overflow = new int[1, raw_overflow_list.Count];
-                    byte[] tempArrayOverflow = new byte[raw_overflow_list.Count];
-                    tempArrayOverflow = raw_overflow_list.ToArray();
+                    byte[] tempArrayOverflow = raw_overflow_list.ToArray();
                     raw_overflow_list.Clear();
                     for (int i = 0; i < tempArrayOverflow.Length; i++)
                     {
@@ -1146,14 +1144,14 @@ namespace Communication
             lastx = 0;
             last_newy = 0;
             int xlimit = 0;
-            for (int i1 = 0; i1 < datalength && i1 < data.Length; i1+=8)
+            for (int i = 0; i < datalength && i < data.Length; i+=8)
             {
                 valueHex = "";
                 for (int k = 0; k < 8; k++)
                 {
-                    if (i1 + k < data.Length)
+                    if (i + k < data.Length)
                     {
-                        valueHex += Convert.ToString(data[i1 + k], 16).PadLeft(4, '0');
+                        valueHex += Convert.ToString(data[i + k], 16).PadLeft(4, '0');
                     }
                     else
                     {
@@ -1161,13 +1159,13 @@ namespace Communication
                     }
                 }
 
-                overflow = (0x1000 & data[i1]) >> 12;
-                datamode = (0x0F00 & data[i1]) >> 8;
+                overflow = (0x1000 & data[i]) >> 12;
+                datamode = (0x0F00 & data[i]) >> 8;
 
-                // This reads data[i1 + 1] without checking its bounds, so the data must hold whole
+                // This reads data[i + 1] without checking its bounds, so the data must hold whole
                 // 8-word records.
-                newy = (int)(((data[i1] & 0xFF) << 4) + ((0xF000 & data[i1 + 1]) >> 12));
-                newx = (int)(0xFFF & data[i1 + 1]);
+                newy = ((data[i] & 0xFF) << 4) + ((0xF000 & data[i + 1]) >> 12);
+                newx = 0xFFF & data[i + 1];
                 if (lasty != newy)
                 {
                     xx = 0;

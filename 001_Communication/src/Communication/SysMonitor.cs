@@ -237,8 +237,7 @@ namespace Communication
         public DEVStatus DeviceStatus()
         {
             updateStatusInt();
-            tempStatus = mMeasurements;
-            return tempStatus;
+            return mMeasurements;
         }
 
         /// <summary>
@@ -373,7 +372,6 @@ namespace Communication
         public double _TEMPERATURE;
         private ulong _updateStatusCount = 0;
         private int _count;
-        private DEVStatus tempStatus;
         private bool isConfigured = false;
 
         public int WrongSize = 0;
@@ -622,7 +620,7 @@ namespace Communication
         {
             try
             {
-                sendCommand(new uint[] { 0xB0028000 });
+                sendCommand(new uint[] { Status.TOGGLE_RESET_RUNTIME });
             }
             catch
             {
@@ -640,7 +638,7 @@ namespace Communication
             try
             {
                 uint percentage10bit = (uint)(19.2 * percentage);
-                sendCommand(new uint[] { 0x01060000 | (0x000007FF & percentage10bit) });
+                sendCommand(new uint[] { Status.SET_FAN_CYCLE | (0x000007FF & percentage10bit) });
             }
             catch { mMeasurements.ERRORS++; }
         }
@@ -651,7 +649,7 @@ namespace Communication
         {
             try
             {
-                sendCommand(new uint[] { 0xFFB08000 });
+                sendCommand(new uint[] { Status.TOGGLE_RESET_PPGCOUNTER });
             }
             catch { mMeasurements.ERRORS++; }
         }
@@ -662,7 +660,7 @@ namespace Communication
         {
             try
             {
-                sendCommand(new uint[] { 0xF1020001 });
+                sendCommand(new uint[] { Status.RESET_GRADIENT_ERRORCOUNT });
             }
             catch { mMeasurements.ERRORS++; }
         }
