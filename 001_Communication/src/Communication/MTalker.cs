@@ -265,17 +265,17 @@ namespace Communication
 
 
                 // Arrays of four words or fewer, which is one 64-bit command or less, are replaced
-                // by the single command 0xFF45000000000000.
+                // by the single command SetGradAmpMuteOn.
                 if (abortCommands.Length > 4)
                     myTX.sendCommand(ref abortCommands);
                 else
-                    myTX.sendCommand(0xFF45000000000000);
+                    myTX.sendCommand(Command.SetGradAmpMuteOn);
 
 
                 // This command is sent twice on purpose, and the receive flush after it runs four
                 // times when rxFlush is true.
-                myTX.sendCommand(0xFF42FFFFFFFFFFFF);
-                myTX.sendCommand(0xFF42FFFFFFFFFFFF);
+                myTX.sendCommand(Command.SetPackageEnd);
+                myTX.sendCommand(Command.SetPackageEnd);
 
                 myRX.FlushEnable = false;
                 if (rxFlush)
