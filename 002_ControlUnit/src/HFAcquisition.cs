@@ -324,7 +324,7 @@ namespace ControlUnit
             int decRate;
             const double fClk = 125e6;
             decRate = (int)Math.Round(fClk / fSample);
-            return (fClk / ((double)decRate));
+            return (fClk / decRate);
         }
 
         /// <summary>
@@ -333,7 +333,7 @@ namespace ControlUnit
         public static double calcSampleFrequency(int decimationrate)
         {
             const double fClk = 125e6;
-            return (fClk / ((double)decimationrate));
+            return (fClk / decimationrate);
         }
     }
 }

@@ -221,7 +221,7 @@ namespace ControlUnit
 		    // instead of truncating. For example, 20 MHz gives ftw 687194767 here as well, but
 		    // 20.00000002 MHz rounds up to 687194768.
 		    ftw = (uint)Math.Round(frequency * Math.Pow(2,32) / 125e6); 
-		    return ((((double)ftw) * 125e6) / Math.Pow(2, 32));
+		    return ((ftw * 125e6) / Math.Pow(2, 32));
         }
 
 

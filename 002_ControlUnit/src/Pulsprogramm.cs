@@ -112,12 +112,12 @@ namespace ControlUnit
         /// initFPGA_Register marks their address as always kept.
         /// </summary>
         private static ulong[] avoids = new ulong[] {
-            0xff50FFFFFFFFFFFF,  //SetStartPulseProgramOn
-            0xff42FFFFFFFFFFFF,  //SetPackageEnd
-            0xff02FFFFFFFFFFFF,  //ResetDataCounter
-            0xff32FFFFFFFFFFFF,  //ResetSystemTime
-            0xffB0000000000000,  //Reset_PPGCounter
-            0xff43FFFFFFFFFFFF}; //ResetDDS
+            Command.SetStartPulseProgramOn,
+            Command.SetPackageEnd,
+            Command.ResetDataCounter,
+            Command.ResetSystemTime,
+            Command.Reset_PPGCounter,
+            Command.ResetDDS};
         
 
         /// <summary>
@@ -402,139 +402,139 @@ namespace ControlUnit
                     valU64 = (commandArrayU64[i] & 0x0000ffffffffffff);
                     // Full-word matches come first. Only after them are the address ranges tested,
                     // so special commands such as 0xff50... are labelled by name and not by range.
-                    if (commandArrayU64[i] == 0xff50FFFFFFFFFFFF)
+                    if (commandArrayU64[i] == Command.SetStartPulseProgramOn)
                     {
                         sw.WriteLine(" //Command.SetStartPulseProgramOn");
                     }
-                    else if (commandArrayU64[i] == 0xff50FFFFFFFFFFFE)
+                    else if (commandArrayU64[i] == Command.SetStartPulseProgramTrigger)
                     {
                         sw.WriteLine(" //Command.SetStartPulseProgramTrigger");
                     }
-                    else if (commandArrayU64[i] == 0xff42FFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.SetPackageEnd)
                     {
                         sw.WriteLine(" //Command.SetPackageEnd");
                     }
-                    else if (commandArrayU64[i] == 0xffB0000000000000)
+                    else if (commandArrayU64[i] == Command.Reset_PPGCounter)
                     {
                         sw.WriteLine(" //Command.Reset_PPGCounter");
                     }
-                    else if (commandArrayU64[i] == 0xff02FFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.ResetDataCounter)
                     {
                         sw.WriteLine(" //Command.ResetDataCounter");
                     }
-                    else if (commandArrayU64[i] == 0xff43FFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.ResetDDS)
                     {
                         sw.WriteLine(" //Command.ResetDDS");
                     }
-                    else if (commandArrayU64[i] == 0xff32FFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.ResetSystemTime)
                     {
                         sw.WriteLine(" //Command.ResetSystemTime");
                     }
-                    else if (commandArrayU64[i] == 0xffA0000000000000)
+                    else if (commandArrayU64[i] == Command.Set_GradAmpSoftmuteDisable_0)
                     {
                         sw.WriteLine(" //Command.Set_GradAmpSoftmuteDisable_0");
                     }
-                    else if (commandArrayU64[i] == 0xffA0FFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.Set_GradAmpSoftmuteDisable_1)
                     {
                         sw.WriteLine(" //Command.Set_GradAmpSoftmuteDisable_1");
                     }
-                    else if (commandArrayU64[i] == 0xff4A000000000000)
+                    else if (commandArrayU64[i] == Command.Set_HFAdc_PD_0)
                     {
                         sw.WriteLine(" //Command.Set_HFAdc_PD_0");
                     }
-                    else if (commandArrayU64[i] == 0xff4AFFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.Set_HFAdc_PD_1)
                     {
                         sw.WriteLine(" //Command.Set_HFAdc_PD_1");
                     }
-                    else if (commandArrayU64[i] == 0xff47000000000000)
+                    else if (commandArrayU64[i] == Command.Set_HFAdc_PGA_0)
                     {
                         sw.WriteLine(" //Command.Set_HFAdc_PGA_0");
                     }
-                    else if (commandArrayU64[i] == 0xff47FFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.Set_HFAdc_PGA_1)
                     {
                         sw.WriteLine(" //Command.Set_HFAdc_PGA_1");
                     }
-                    else if (commandArrayU64[i] == 0xff49000000000000)
+                    else if (commandArrayU64[i] == Command.Set_HFAdc_SHDN_0)
                     {
                         sw.WriteLine(" //Command.Set_HFAdc_SHDN_0");
                     }
-                    else if (commandArrayU64[i] == 0xff49FFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.Set_HFAdc_SHDN_1)
                     {
                         sw.WriteLine(" //Command.Set_HFAdc_SHDN_1");
                     }
-                    else if (commandArrayU64[i] == 0xff4B000000000000)
+                    else if (commandArrayU64[i] == Command.Set_HFDac_PD1_0)
                     {
                         sw.WriteLine(" //Command.Set_HFDac_PD1_0");
                     }
-                    else if (commandArrayU64[i] == 0xff4BFFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.Set_HFDac_PD1_1)
                     {
                         sw.WriteLine(" //Command.Set_HFDac_PD1_1");
                     }
-                    else if (commandArrayU64[i] == 0xff4C000000000000)
+                    else if (commandArrayU64[i] == Command.Set_HFDac_PD2_0)
                     {
                         sw.WriteLine(" //Command.Set_HFDac_PD2_0");
                     }
-                    else if (commandArrayU64[i] == 0xff4CFFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.Set_HFDac_PD2_1)
                     {
                         sw.WriteLine(" //Command.Set_HFDac_PD2_1");
                     }
-                    else if (commandArrayU64[i] == 0xff4E000000000000)
+                    else if (commandArrayU64[i] == Command.Set_HFDac_PowerDown_0)
                     {
                         sw.WriteLine(" //Command.Set_HFDac_PowerDown_0");
                     }
-                    else if (commandArrayU64[i] == 0xff4EFFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.Set_HFDac_PowerDown_1)
                     {
                         sw.WriteLine(" //Command.Set_HFDac_PowerDown_1");
                     }
-                    else if (commandArrayU64[i] == 0xff41000000000000)
+                    else if (commandArrayU64[i] == Command.Set_HFDac8555_AmpEnable_0)
                     {
                         sw.WriteLine(" //Command.Set_HFDac8555_AmpEnable_0");
                     }
-                    else if (commandArrayU64[i] == 0xff41FFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.Set_HFDac8555_AmpEnable_1)
                     {
                         sw.WriteLine(" //Command.Set_HFDac8555_AmpEnable_1");
                     }
-                    else if (commandArrayU64[i] == 0xff4D000000000000)
+                    else if (commandArrayU64[i] == Command.Set_HFDac8555_Reset)
                     {
                         sw.WriteLine(" //Command.Set_HFDac8555_Reset");
                     }
-                    else if (commandArrayU64[i] == 0xff45FFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.SetGradAmpMuteOff)
                     {
                         sw.WriteLine(" //Command.SetGradAmpMuteOff");
                     }
-                    else if (commandArrayU64[i] == 0xff45000000000000)
+                    else if (commandArrayU64[i] == Command.SetGradAmpMuteOn)
                     {
                         sw.WriteLine(" //Command.SetGradAmpMuteOn");
                     }
-                    else if (commandArrayU64[i] == 0xff46FFFFFFFFFFFF)
+                    else if (commandArrayU64[i] == Command.SetGradAmpSleepOff)
                     {
                         sw.WriteLine(" //Command.SetGradAmpSleepOff");
                     }
-                    else if (commandArrayU64[i] == 0xff46000000000000)
+                    else if (commandArrayU64[i] == Command.SetGradAmpSleepOn)
                     {
                         sw.WriteLine(" //Command.SetGradAmpSleepOn");
                     }
-                    else if (commandArrayU64[i] == 0xfa01000000000A00)
+                    else if (commandArrayU64[i] == Command.MixMode_0)
                     {
                         sw.WriteLine(" //Command.MixMode_0");
                     }
-                    else if (commandArrayU64[i] == 0xfa01000000000A05)
+                    else if (commandArrayU64[i] == Command.MixMode_1)
                     {
                         sw.WriteLine(" //Command.MixMode_1");
                     }
-                    else if (val == 0xff31)
+                    else if (val == SystemConstants.ADRESS_SYSTEMTIME_MODULE_COMMAND_LOADTIME)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_SYSTEMTIME_MODULE_COMMAND_LOADTIME - " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
-                    else if (val == 0xff30)
+                    else if (val == SystemConstants.ADRESS_SYSTEMTIME_MODULE_SYSTEMTIME)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_SYSTEMTIME_MODULE_SYSTEMTIME - " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
-                    else if (val == 0x2f2)  //754
+                    else if (val == SystemConstants.ADRESS_NETWORKANALYZER)  //754
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_NETWORKANALYZER");
                     }
-                    else if (val == 0xff00)
+                    else if (val == SystemConstants.ADRESS_FIFO_MODULE_DECIMATION_RATE)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_FIFO_MODULE_DECIMATION_RATE");
                     }
@@ -566,19 +566,19 @@ namespace ControlUnit
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_ADC - phase 2");
                     }
-                    else if (val == 0xff40)
+                    else if (val == SystemConstants.ADRESS_GP_MODULE_PREAMPDATA)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_GP_MODULE_PREAMPDATA");
                     }
-                    else if (val == 0xff00)
+                    else if (val == SystemConstants.ADRESS_FIFO_MODULE_DECIMATION_RATE)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_FIFO_MODULE_DECIMATION_RATE");
                     }
-                    else if (val == 0xff01)
+                    else if (val == SystemConstants.ADRESS_FIFO_MODULE_SELECT_RAW)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_FIFO_MODULE_SELECT_RAW");
                     }
-                    else if (val == 0x2f1)  // Adresse di powersync 753 2F1
+                    else if (val == SystemConstants.ADRESS_POWER_SYNC_COUNTER)  // Adresse di powersync 753 2F1
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_POWER_SYNC_COUNTER");
                     }
@@ -678,26 +678,26 @@ namespace ControlUnit
                     }
 
 
-                    else if (val == 0xF106)
+                    else if (val == SystemConstants.ADRESS_PULSE_OFFSET)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_PULSE_OFFSET");
                     }
-                    else if (val == 0xF109)
+                    else if (val == SystemConstants.ADRESS_BLANK_AFTER)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_BLANK_AFTER");
                     }
 
-                    else if (val == 0xF206)
+                    else if (val == SystemConstants.ADRESS_PULSE_OFFSET2)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_PULSE_OFFSET2");
                     }
-                    else if (val == 0xF209)
+                    else if (val == SystemConstants.ADRESS_BLANK_AFTER2)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_BLANK_AFTER2");
                     }
 
 
-                    else if (val == 0xf000)
+                    else if (val == SystemConstants.ADRESS_CLOCKDISTRIBUTOR)
                     {
                         sw.WriteLine(" //SystemConstants.ADRESS_CLOCKDISTRIBUTOR");
                     }
@@ -790,13 +790,13 @@ namespace ControlUnit
                 // exact because it is below 2^53.
                 valD = commands[i + 1] * (Math.Pow(2, 32)) + commands[i + 2] * (Math.Pow(2, 16)) + commands[i + 3];
 
-                if (commands[i] == 0xff30)
+                if (commands[i] == SystemConstants.ADRESS_SYSTEMTIME_MODULE_SYSTEMTIME)
                 {
                     // With a 0 value, the divisions by valD further down produce Infinity instead
                     // of throwing.
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " TRep: " + (valD * 8E-9).ToString("f9"));
                 }
-                else if (commands[i] == 0xff31)
+                else if (commands[i] == SystemConstants.ADRESS_SYSTEMTIME_MODULE_COMMAND_LOADTIME)
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " CLTime: " + (valD * 8E-9).ToString("f9"));
                 }
@@ -828,19 +828,19 @@ namespace ControlUnit
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfacquisition.Phase2[" + (commands[i] - 0x1C00).ToString() + "] " + getPhase((uint)valD).ToString("f3") + " (" + CommandHex + ")");
                 }
-                else if (commands[i] == 0xff40)
+                else if (commands[i] == SystemConstants.ADRESS_GP_MODULE_PREAMPDATA)
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfacquisition.preAmp " + getReceiver((uint)valD));
                 }
-                else if (commands[i] == 0xff00)
+                else if (commands[i] == SystemConstants.ADRESS_FIFO_MODULE_DECIMATION_RATE)
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfacquisition.DecimationRate=" + valD.ToString("f0") + " (" + (125e6 / valD).ToString("f0") + ")");
                 }
-                else if (commands[i] == 0xff01)
+                else if (commands[i] == SystemConstants.ADRESS_FIFO_MODULE_SELECT_RAW)
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfacquisition.selectRaw=" + valD.ToString("f0"));
                 }
-                else if (commands[i] == 0x2f1)  // Adresse di powersync 753 2F1
+                else if (commands[i] == SystemConstants.ADRESS_POWER_SYNC_COUNTER)  // Adresse di powersync 753 2F1
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfacquisition.PowerSync=" + (125e6 / valD).ToString("f0"));
                 }
@@ -915,11 +915,11 @@ namespace ControlUnit
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfpulses1.Amplitude[" + (commands[i] - 0x3800).ToString() + "] " + getAmplitudes((uint)valD).ToString("f2"));
                 }
-                else if (commands[i] == 0xF106)
+                else if (commands[i] == SystemConstants.ADRESS_PULSE_OFFSET)
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfpulses1.PulseOffset " + (valD * 8E-9).ToString());
                 }
-                else if (commands[i] == 0xF109)
+                else if (commands[i] == SystemConstants.ADRESS_BLANK_AFTER)
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfpulses1.BlankAfter " + (valD * 8E-9).ToString());
                 }
@@ -944,17 +944,17 @@ namespace ControlUnit
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfpulses2.Amplitude[" + (commands[i] - 0x5800).ToString() + "] " + getAmplitudes((uint)valD).ToString("f2"));
                 }
-                else if (commands[i] == 0xF206)
+                else if (commands[i] == SystemConstants.ADRESS_PULSE_OFFSET2)
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfpulses2.PulseOffset " + (valD * 8E-9).ToString());
                 }
-                else if (commands[i] == 0xF209)
+                else if (commands[i] == SystemConstants.ADRESS_BLANK_AFTER2)
                 {
                     sw.WriteLine(CommandHex + " " + ppg_zaehler.ToString().PadLeft(4, ' ') + " hfpulses2.BlankAfter " + (valD * 8E-9).ToString());
                 }
 
 
-                else if (commands[i] == 0x2f2)  //754
+                else if (commands[i] == SystemConstants.ADRESS_NETWORKANALYZER)  //754
                 {
                     if ((uint)valD == 0)
                     {
@@ -978,11 +978,11 @@ namespace ControlUnit
 
 
 
-                else if (cmdName.Equals(toStr(0xff42FFFFFFFFFFFF)))
+                else if (cmdName.Equals(toStr(Command.SetPackageEnd)))
                 {
                     sw.WriteLine(CommandHex + " SetPackageEnd");
                 }
-                else if (cmdName.Equals(toStr(0xff50FFFFFFFFFFFF)))
+                else if (cmdName.Equals(toStr(Command.SetStartPulseProgramOn)))
                 {
                     sw.WriteLine(CommandHex + " SetStartPulseProgramOn");
                     ppg_count++;
@@ -993,7 +993,7 @@ namespace ControlUnit
                     sw.WriteLine("PPG-Count = " + ppg_count.ToString().PadLeft(4, ' ') + " --------------------------------------------------------------");
 
                 }
-                else if (cmdName.Equals(toStr(0xff50FFFFFFFFFFFE)))
+                else if (cmdName.Equals(toStr(Command.SetStartPulseProgramTrigger)))
                 {
                     sw.WriteLine(CommandHex + " SetStartPulseProgramTrigger");
                     ppg_count++;
@@ -1001,19 +1001,19 @@ namespace ControlUnit
                     sw.WriteLine("PPG-Count = " + ppg_count.ToString().PadLeft(4, ' ') + " --------------------------------------------------------------");
                 }
 
-                else if (cmdName.Equals(toStr(0xff43FFFFFFFFFFFF)))
+                else if (cmdName.Equals(toStr(Command.ResetDDS)))
                 {
                     sw.WriteLine(CommandHex + " ResetDDS");
                 }
-                else if (cmdName.Equals(toStr(0xff02FFFFFFFFFFFF)))
+                else if (cmdName.Equals(toStr(Command.ResetDataCounter)))
                 {
                     sw.WriteLine(CommandHex + " ResetDataCounter");
                 }
-                else if (cmdName.Equals(toStr(0xff32FFFFFFFFFFFF)))
+                else if (cmdName.Equals(toStr(Command.ResetSystemTime)))
                 {
                     sw.WriteLine(CommandHex + " ResetSystemTime");
                 }
-                else if (cmdName.Equals(toStr(0xffB0000000000000)))
+                else if (cmdName.Equals(toStr(Command.Reset_PPGCounter)))
                 {
                     sw.WriteLine(CommandHex + " Reset_PPGCounter");
                 }
@@ -1021,37 +1021,37 @@ namespace ControlUnit
 
 
 
-                else if (cmdName.Equals(toStr(0xffA0000000000000)))
+                else if (cmdName.Equals(toStr(Command.Set_GradAmpSoftmuteDisable_0)))
                 {
                     sw.WriteLine(CommandHex + " Set_GradAmpSoftmuteDisable_0");
                 }
-                else if (cmdName.Equals(toStr(0xffA0FFFFFFFFFFFF)))
+                else if (cmdName.Equals(toStr(Command.Set_GradAmpSoftmuteDisable_1)))
                 {
                     sw.WriteLine(CommandHex + " Set_GradAmpSoftmuteDisable_1");
                 }
 
 
 
-                else if (cmdName.Equals(toStr(0xff4A000000000000)))
+                else if (cmdName.Equals(toStr(Command.Set_HFAdc_PD_0)))
                 {
                     sw.WriteLine(CommandHex + " Set_HFAdc_PD_0");
                 }
-                else if (cmdName.Equals(toStr(0xff4AFFFFFFFFFFFF)))
+                else if (cmdName.Equals(toStr(Command.Set_HFAdc_PD_1)))
                 {
                     sw.WriteLine(CommandHex + " Set_HFAdc_PD_1");
                 }
 
 
-                else if (cmdName.Equals(toStr(0xff45FFFFFFFFFFFF)))
+                else if (cmdName.Equals(toStr(Command.SetGradAmpMuteOff)))
                 {
                     sw.WriteLine(CommandHex + " SetGradAmpMuteOff");
                 }
-                else if (cmdName.Equals(toStr(0xff45000000000000)))
+                else if (cmdName.Equals(toStr(Command.SetGradAmpMuteOn)))
                 {
                     sw.WriteLine(CommandHex + " SetGradAmpMuteOn");
                 }
 
-                else if (cmdName.Equals(toStr(0xff46FFFFFFFFFFFF)))
+                else if (cmdName.Equals(toStr(Command.SetGradAmpSleepOff)))
                 {
                     sw.WriteLine(CommandHex + " SetGradAmpSleepOff");
                 }
@@ -1059,21 +1059,21 @@ namespace ControlUnit
 
 
 
-                else if (cmdName.Equals(toStr(0xff47000000000000)))
+                else if (cmdName.Equals(toStr(Command.Set_HFAdc_PGA_0)))
                 {
                     sw.WriteLine(CommandHex + " Set_HFAdc_PGA_0");
                 }
-                else if (cmdName.Equals(toStr(0xff47FFFFFFFFFFFF)))
+                else if (cmdName.Equals(toStr(Command.Set_HFAdc_PGA_1)))
                 {
                     sw.WriteLine(CommandHex + " Set_HFAdc_PGA_1");
                 }
 
 
-                else if (cmdName.Equals(toStr(0xfa01000000000A00)))
+                else if (cmdName.Equals(toStr(Command.MixMode_0)))
                 {
                     sw.WriteLine(CommandHex + " MixMode_0");
                 }
-                else if (cmdName.Equals(toStr(0xfa01000000000A05)))
+                else if (cmdName.Equals(toStr(Command.MixMode_1)))
                 {
                     sw.WriteLine(CommandHex + " MixMode_1");
                 }
@@ -1219,7 +1219,7 @@ namespace ControlUnit
             if (FPGA_Register_memory[address] != value || FPGA_Register_keep[address] == 1)
             {
                 FPGA_Register_memory[address] = value;
-                if (command == 0xff50FFFFFFFFFFFF || command == 0xff50FFFFFFFFFFFE)
+                if (command == Command.SetStartPulseProgramOn || command == Command.SetStartPulseProgramTrigger)
                 {
                     // Recorded before the increment, so the entry is the index this command is
                     // about to occupy.
@@ -1363,43 +1363,43 @@ namespace ControlUnit
                 {
                     mode |= 0x2;
                 }
-                createAdressData(0x2f2, mode);
+                createAdressData(SystemConstants.ADRESS_NETWORKANALYZER, mode);
             }
 
             if (pulses.Channel == 0)
             {
-                uint adress = (uint)(0x3000 + pulses.adressOffset);
+                uint adress = (uint)(SystemConstants.ADRESS_CONTROL_DAC + pulses.adressOffset);
 
                 createAdressData(adress, ref times_start);
                 createAdressData(adress + 0x200, ref times_stop);
-                createHFFrequencys(ref frequency, (uint)(0x3400 + pulses.adressOffset));
-                createHFPhases(ref phase, (uint)(0x3600 + pulses.adressOffset));
-                createHFAmplitudes(ref percent, ref addChannel, ref blankACQAfter, (uint)(0x3800 + pulses.adressOffset));
+                createHFFrequencys(ref frequency, (uint)(SystemConstants.ADRESS_CONTROL_DAC_FREQUENZ + pulses.adressOffset));
+                createHFPhases(ref phase, (uint)(SystemConstants.ADRESS_CONTROL_DAC_PHASE + pulses.adressOffset));
+                createHFAmplitudes(ref percent, ref addChannel, ref blankACQAfter, (uint)(SystemConstants.ADRESS_CONTROL_DAC_AMPLITUDE + pulses.adressOffset));
                 if (pulses.setPulseOffset)
                 {
-                    createAdressData(0xF106, (UInt64)PulseOffset);//PulseOffset
+                    createAdressData(SystemConstants.ADRESS_PULSE_OFFSET, (UInt64)PulseOffset);//PulseOffset
                 }
                 if (pulses.setBlankAfter)
                 {
-                    createAdressData(0xF109, (UInt64)BlankAfter);//BlankAfter
+                    createAdressData(SystemConstants.ADRESS_BLANK_AFTER, (UInt64)BlankAfter);//BlankAfter
                 }
             }
             else if (pulses.Channel == 1)
             {
-                uint adress = (uint)(0x5000 + pulses.adressOffset);
+                uint adress = (uint)(SystemConstants.ADRESS_CONTROL_DAC2 + pulses.adressOffset);
 
                 createAdressData(adress, ref times_start);
                 createAdressData(adress + 0x200, ref times_stop);
-                createHFFrequencys(ref frequency, (uint)(0x5400 + pulses.adressOffset));
-                createHFPhases(ref phase, (uint)(0x5600 + pulses.adressOffset));
-                createHFAmplitudes(ref percent, ref addChannel, ref blankACQAfter, (uint)(0x5800 + pulses.adressOffset));
+                createHFFrequencys(ref frequency, (uint)(SystemConstants.ADRESS_CONTROL_DAC_FREQUENZ2 + pulses.adressOffset));
+                createHFPhases(ref phase, (uint)(SystemConstants.ADRESS_CONTROL_DAC_PHASE2 + pulses.adressOffset));
+                createHFAmplitudes(ref percent, ref addChannel, ref blankACQAfter, (uint)(SystemConstants.ADRESS_CONTROL_DAC_AMPLITUDE2 + pulses.adressOffset));
                 if (pulses.setPulseOffset)
                 {
-                    createAdressData(0xF206, (UInt64)PulseOffset);//PulseOffset
+                    createAdressData(SystemConstants.ADRESS_PULSE_OFFSET2, (UInt64)PulseOffset);//PulseOffset
                 }
                 if (pulses.setBlankAfter)
                 {
-                    createAdressData(0xF209, (UInt64)BlankAfter);//BlankAfter
+                    createAdressData(SystemConstants.ADRESS_BLANK_AFTER2, (UInt64)BlankAfter);//BlankAfter
                 }
             }
             else
@@ -1452,7 +1452,7 @@ namespace ControlUnit
                 }
 
                 //set control unit adress
-                uint adress = 0x2000;
+                uint adress = SystemConstants.ADRESS_CONTROL_IOS;
 
                 createAdressData(adress + 0x200, ref times);
                 createAdressData(adress, ref values);
@@ -1478,7 +1478,7 @@ namespace ControlUnit
                 UInt32 freqencyDivider = (UInt32)Math.Round((double)(systemClk / f));
                 if (freqencyDivider > 1023) { throw new System.ArgumentException("PowerSync frequency divider out of range.\n(divider=" + freqencyDivider.ToString() +")"); 
                     }
-                createAdressData(0x2f1, (UInt64)freqencyDivider);
+                createAdressData(SystemConstants.ADRESS_POWER_SYNC_COUNTER, (UInt64)freqencyDivider);
                 return;
             }
             else
@@ -1706,7 +1706,7 @@ namespace ControlUnit
                     // Cached only after the divider has been accepted, so a failed search is
                     // retried on the next call.
                     lastAutoPowerSync_Freq_fLarmor = fLarmor;
-                    createAdressData(0x2f1, (UInt64)lastAutoPowerSync_Freq_minIndex);
+                    createAdressData(SystemConstants.ADRESS_POWER_SYNC_COUNTER, (UInt64)lastAutoPowerSync_Freq_minIndex);
                     return;
                 }
                 else
@@ -1716,7 +1716,7 @@ namespace ControlUnit
             }
             else
             {
-                createAdressData(0x2f1, (UInt64)lastAutoPowerSync_Freq_minIndex);
+                createAdressData(SystemConstants.ADRESS_POWER_SYNC_COUNTER, (UInt64)lastAutoPowerSync_Freq_minIndex);
             }
         }
 
@@ -1835,7 +1835,7 @@ namespace ControlUnit
                 createReceiverPreamplifierData(hfacquisition.Preamplifier, 0);
             }
 
-            createAdressData((uint)(0x1000 + hfacquisition.adressOffset), ref ticks_time_start);
+            createAdressData((uint)(SystemConstants.ADRESS_CONTROL_ADC + hfacquisition.adressOffset), ref ticks_time_start);
             createAdressData((uint)(0x1200 + hfacquisition.adressOffset), ref ticks_time_end);
             createACQFrequencysAddress(ref Frequency, (uint)(0x1400 + hfacquisition.adressOffset));
             createACQFrequencysAddress(ref Frequency2, (uint)(0x1A00 + hfacquisition.adressOffset));
@@ -1939,19 +1939,19 @@ namespace ControlUnit
 
             if ((int)grad.GradModule == 0)
             {
-                unitOffset = unitOffset + 0x7000; //Grad0 unit tr.addr:0001 11.. ....
+                unitOffset = unitOffset + SystemConstants.ADRESS_CONTROL_GRAD_0; //Grad0 unit tr.addr:0001 11.. ....
             }
             else if ((int)grad.GradModule == 1)
             {
-                unitOffset = unitOffset + 0xA000; //Grad1 unit tr.addr:0010 10.. ....
+                unitOffset = unitOffset + SystemConstants.ADRESS_CONTROL_GRAD_1; //Grad1 unit tr.addr:0010 10.. ....
             }
             else if ((int)grad.GradModule == 2)
             {
-                unitOffset = unitOffset + 0xD000; //Grad2 unit tr.addr:0011 01.. ....
+                unitOffset = unitOffset + SystemConstants.ADRESS_CONTROL_GRAD_2; //Grad2 unit tr.addr:0011 01.. ....
             }
             else if ((int)grad.GradModule == 3)
             {
-                unitOffset = unitOffset + 0xE000; //Grad3 unit tr.addr:0011 10.. ....
+                unitOffset = unitOffset + SystemConstants.ADRESS_CONTROL_GRAD_3; //Grad3 unit tr.addr:0011 10.. ....
             }
 
             createAdressData(unitOffset, ref marray);
@@ -2158,11 +2158,11 @@ namespace ControlUnit
         {
             if (raw == true)
             {
-                createAdressData(0xff01, 0xffffffff);
+                createAdressData(SystemConstants.ADRESS_FIFO_MODULE_SELECT_RAW, 0xffffffff);
             }
             else
             {
-                createAdressData(0xff01, 0x00000000);
+                createAdressData(SystemConstants.ADRESS_FIFO_MODULE_SELECT_RAW, 0x00000000);
             }
         }
 
@@ -2276,7 +2276,7 @@ namespace ControlUnit
             uint power = (uint)(((double)0xffff / intern_dac_v) * (double)amp_value);
             uint adre_0000001 = Convert.ToUInt32("0000000000010" + ch + "0" + Convert.ToString((long)power, 2).PadLeft(16, '0').Substring(0,16),2);
 
-            createAdressData(0xff40, (UInt64)adre_0000001);
+            createAdressData(SystemConstants.ADRESS_GP_MODULE_PREAMPDATA, (UInt64)adre_0000001);
 
         }
         /// <summary>
@@ -2291,7 +2291,7 @@ namespace ControlUnit
             uint power = (uint)(amp_value);
             uint adre_0000001 = Convert.ToUInt32("0000000000010" + ch + "0" + Convert.ToString((long)power, 2).PadLeft(16, '0').Substring(0, 16), 2);
             
-            createAdressData(0xff40, (UInt64)adre_0000001);
+            createAdressData(SystemConstants.ADRESS_GP_MODULE_PREAMPDATA, (UInt64)adre_0000001);
 
         }
         /// <summary>
@@ -2332,7 +2332,7 @@ namespace ControlUnit
             }
 
             UInt64 ticks = (UInt64)(Math.Round((repetitiontime * 1E9 - tr_correction) / reTimingSYS));//write repetions Time with adjust
-            createAdressData(0xff30, ticks);
+            createAdressData(SystemConstants.ADRESS_SYSTEMTIME_MODULE_SYSTEMTIME, ticks);
         }
         /// <summary>
         /// adds to program: set command load time (call before HFAcquisition to overwrite results)
@@ -2350,7 +2350,7 @@ namespace ControlUnit
                 throw new System.ArgumentException("Command load time (CLTime) should not fall below 0s.\n(CLTime=" + loadtime.ToString("f9") + ")");
             }
             UInt64 ticks = (UInt64)Math.Round((loadtime * 1E9) / reTimingSYS);//write cl Time no adjust
-            createAdressData(0xff31, ticks);
+            createAdressData(SystemConstants.ADRESS_SYSTEMTIME_MODULE_COMMAND_LOADTIME, ticks);
         }
         #endregion
 
