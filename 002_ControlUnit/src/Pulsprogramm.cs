@@ -524,11 +524,11 @@ namespace ControlUnit
                     }
                     else if (val == SystemConstants.ADRESS_SYSTEMTIME_MODULE_COMMAND_LOADTIME)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_SYSTEMTIME_MODULE_COMMAND_LOADTIME - " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_SYSTEMTIME_MODULE_COMMAND_LOADTIME - " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val == SystemConstants.ADRESS_SYSTEMTIME_MODULE_SYSTEMTIME)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_SYSTEMTIME_MODULE_SYSTEMTIME - " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_SYSTEMTIME_MODULE_SYSTEMTIME - " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val == SystemConstants.ADRESS_NETWORKANALYZER)  //754
                     {
@@ -540,11 +540,11 @@ namespace ControlUnit
                     }
                     else if (val >= 0x1000 && val < 0x1200)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_ADC - starttimes " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_ADC - starttimes " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val >= 0x1200 && val < 0x1400)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_ADC - stoptimes " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_ADC - stoptimes " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val >= 0x1400 && val < 0x1600)
                     {
@@ -590,7 +590,7 @@ namespace ControlUnit
                     }
                     else if (val >= 0x7400 && val < 0x7800)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_GRAD_0 - times " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_GRAD_0 - times " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val >= 0x7800 && val < 0x7C00)
                     {
@@ -602,7 +602,7 @@ namespace ControlUnit
                     }
                     else if (val >= 0xA400 && val < 0xA800)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_GRAD_1 - times " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_GRAD_1 - times " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val >= 0xA800 && val < 0xAC00)
                     {
@@ -614,7 +614,7 @@ namespace ControlUnit
                     }
                     else if (val >= 0xD400 && val < 0xD800)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_GRAD_2 - times " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_GRAD_2 - times " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val >= 0xD800 && val < 0xDC00)
                     {
@@ -626,7 +626,7 @@ namespace ControlUnit
                     }
                     else if (val >= 0xE400 && val < 0xE800)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_GRAD_3 - times " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_GRAD_3 - times " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val >= 0xE800 && val < 0xEC00)
                     {
@@ -637,11 +637,11 @@ namespace ControlUnit
 
                     else if (val >= 0x3000 && val < 0x3200)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_DAC - starttime " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_DAC - starttime " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val >= 0x3200 && val < 0x3400)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_DAC - stoptime " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_DAC - stoptime " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val >= 0x3400 && val < 0x3600)
                     {
@@ -658,11 +658,11 @@ namespace ControlUnit
 
                     else if (val >= 0x5000 && val < 0x5200)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_DAC2 - starttime " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_DAC2 - starttime " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val >= 0x5200 && val < 0x5400)
                     {
-                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_DAC2 - stoptime " + ((double)(valU64) * reTimingSYS / 1E9).ToString("f9") + " s");
+                        sw.WriteLine(" //SystemConstants.ADRESS_CONTROL_DAC2 - stoptime " + (valU64 * reTimingSYS / 1E9).ToString("f9") + " s");
                     }
                     else if (val >= 0x5400 && val < 0x5600)
                     {
@@ -1270,7 +1270,7 @@ namespace ControlUnit
             uint[] addChannel = new uint[(pulses.pulseCount + addEnd)];
             uint[] blankACQAfter = new uint[(pulses.pulseCount + addEnd)];
             double PulseOffset = 0, BlankAfter = 0;
-            double tSYS_temp = 0, temp = 0;
+            double scaledFrequency = 0, lastFrequency = 0;
 
             // The limit is 65536 DAC ticks: at 8 ns this is 524.288 µs, and the value must stay
             // below it.
@@ -1305,13 +1305,13 @@ namespace ControlUnit
                 // Scaling keeps the programmed frequency relative to the 125 MHz word base when
                 // the tick length is not 8 ns. The scaled value is cached for runs of equal
                 // frequencies.
-                if (pulses.Frequency[z] != temp)
+                if (pulses.Frequency[z] != lastFrequency)
                 {
-                    tSYS_temp = pulses.Frequency[z] * (reTimingDAC / 8);
-                    temp = pulses.Frequency[z];
+                    scaledFrequency = pulses.Frequency[z] * (reTimingDAC / 8);
+                    lastFrequency = pulses.Frequency[z];
                 }
 
-                frequency[z] = tSYS_temp;
+                frequency[z] = scaledFrequency;
                 phase[z] = pulses.Phase[z];
                 percent[z] = pulses.Power[z];
                 // The channel sits at bit 16 of the amplitude word, above the 16-bit power value.
@@ -1475,7 +1475,7 @@ namespace ControlUnit
             if (f >= 240000 && f <= 300001)
             {
                 // systemClk Hz / f = divider
-                UInt32 freqencyDivider = (UInt32)Math.Round((double)(systemClk / f));
+                UInt32 freqencyDivider = (UInt32)Math.Round(systemClk / f);
                 if (freqencyDivider > 1023) { throw new System.ArgumentException("PowerSync frequency divider out of range.\n(divider=" + freqencyDivider.ToString() +")"); 
                     }
                 createAdressData(SystemConstants.ADRESS_POWER_SYNC_COUNTER, (UInt64)freqencyDivider);
@@ -1979,7 +1979,7 @@ namespace ControlUnit
                 // value 0, which is correct.
                 if (frequencys[i] != frStorage)
                 {
-                    dataValue = (UInt64)(Math.Round(((double)frequencys[i] * (Math.Pow(2, 32))) / 125.0E06));
+                    dataValue = (UInt64)(Math.Round((frequencys[i] * (Math.Pow(2, 32))) / 125.0E06));
                     frStorage = frequencys[i];
                 }
                 _DDSFrequency[i] = dataValue;
@@ -2013,7 +2013,7 @@ namespace ControlUnit
             {
                 if (frequencys[i] != frStorage)
                 {
-                    dataValue = (UInt64)(Math.Round(((double)frequencys[i] * (Math.Pow(2, 32))) / 125.0E06));
+                    dataValue = (UInt64)(Math.Round((frequencys[i] * (Math.Pow(2, 32))) / 125.0E06));
                     frStorage = frequencys[i];
                 }
                 _DDSFrequency[i] = dataValue;
@@ -2033,7 +2033,7 @@ namespace ControlUnit
             {
                 if (frequencys[i] != frStorage)
                 {
-                    dataValue = (UInt64)(Math.Round(((double)frequencys[i] * (Math.Pow(2, 32))) / 125.0E06));
+                    dataValue = (UInt64)(Math.Round((frequencys[i] * (Math.Pow(2, 32))) / 125.0E06));
                     frStorage = frequencys[i];
                 }
                 _DDSFrequency[i] = dataValue;
@@ -2054,12 +2054,12 @@ namespace ControlUnit
             double fi;
             double divider = Math.Pow(2, 32);
             UInt64[] phasen = new UInt64[phases.Length];
-            double temp = 0;
+            double lastPhase = 0;
             uint dataValue = 0;
 
             for (uint i = 0; i < phases.Length; i++)
             {
-                if (phases[i] != temp)
+                if (phases[i] != lastPhase)
                 {
                     if (phases[i] < 0)
                     {
@@ -2071,7 +2071,7 @@ namespace ControlUnit
                     {
                         fi = (phases[i] % 360) / 360;
                     }
-                    temp = phases[i];
+                    lastPhase = phases[i];
                     // Masked so that a value rounding to exactly 2^32 wraps to 0.
                     dataValue = (uint)((UInt64)Math.Round(divider * fi) & 0xffffffff);
                 }
@@ -2094,12 +2094,12 @@ namespace ControlUnit
             double fi;
             double divider = Math.Pow(2, 32);
             UInt64[] phasen = new UInt64[phases.Length];
-            double temp = 0;
+            double lastPhase = 0;
             uint dataValue = 0;
 
             for (uint i = 0; i < phases.Length; i++)
             {
-                if (phases[i] != temp)
+                if (phases[i] != lastPhase)
                 {
                     if (phases[i] < 0)
                     {
@@ -2109,7 +2109,7 @@ namespace ControlUnit
                     {
                         fi = (phases[i] % 360) / 360;
                     }
-                    temp = phases[i];
+                    lastPhase = phases[i];
                     dataValue = (uint)((UInt64)Math.Round(divider * fi) & 0xffffffff);
                 }
                 phasen[i] = dataValue;
@@ -2130,7 +2130,7 @@ namespace ControlUnit
             }
 
             UInt64[] amplitudes = new UInt64[percent.Length];
-            double temp = 0;
+            double lastPercent = 0;
             UInt64 dataValue = 0;
 
             for (uint i = 0; i < percent.Length; i++)
@@ -2139,10 +2139,10 @@ namespace ControlUnit
                 {
                     throw new System.ArgumentException("Value(s) must be in range 0.0 ... 100.0. (" + percent[i].ToString("f1").Replace(',', '.') + "%)"); 
                 }
-                if (percent[i] != temp)
+                if (percent[i] != lastPercent)
                 {
                     dataValue = (UInt64)Math.Round(percent[i] * 655.35);
-                    temp = percent[i];
+                    lastPercent = percent[i];
                 }
                 amplitudes[i] = dataValue + addchannel[i] + blankACQchannel[i];
             }
@@ -2381,17 +2381,17 @@ namespace ControlUnit
             }
 
             //UINT64 max allow value must be smaller than 2^48
-            ulong temp = 0;
+            ulong value = 0;
             for (uint i = 0; i < values.Length; i++)
             {
-                temp = values[i] & 0x0000ffffffffffff;
+                value = values[i] & 0x0000ffffffffffff;
                 // The sum of address and index must stay below 65535, or the register tables
                 // throw.
-                if (FPGA_Register_memory[unit_adress + i] != temp || FPGA_Register_keep[unit_adress + i] == 1)
+                if (FPGA_Register_memory[unit_adress + i] != value || FPGA_Register_keep[unit_adress + i] == 1)
                 {
-                    FPGA_Register_memory[unit_adress + i] = temp;
+                    FPGA_Register_memory[unit_adress + i] = value;
              
-                    commandArrayU64[_commandCountU64] = ((unit_adress + i) & (UInt64)0xFFFF) << 48 | (temp);
+                    commandArrayU64[_commandCountU64] = ((unit_adress + i) & (UInt64)0xFFFF) << 48 | (value);
                     _commandCountU64++;
                 }
             }
