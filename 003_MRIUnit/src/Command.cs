@@ -10,39 +10,39 @@ namespace MRIUnit
 		/// fixed by the hardware, so editing one changes what the unit does. Constants ending _0/_1
 		/// or On/Off come in pairs, and each pair sets one line to its two states.
 		/// </summary>
-		public const ulong Set_GradAmpSoftmuteDisable_0	= 18419722475945328640UL;
-		public const ulong Set_GradAmpSoftmuteDisable_1	= 18420003950922039295UL;
-		public const ulong Reset_PPGCounter				= 18424226075572699136UL;
-		public const ulong MixMode_1					= 18014679984458697231UL;
-		public const ulong MixMode_0					= 18014679984458697216UL;
-		public const ulong DAC_AD9783_SPI_Enable		= 18014398509481984001UL;
-		public const ulong DAC_AD9783_SPI_Disable		= 18014398509481984000UL;
-		public const ulong DAC_AD9783_SPI_Write			= 18014679984458694656UL;
-		public const ulong Set_HFDac8555_AmpEnable_0	= 18392982353157816320UL;
-		public const ulong Set_HFDac8555_AmpEnable_1	= 18393263828134526975UL;
-		public const ulong SetPackageEnd				= 18393545303111237631UL;
-		public const ulong ResetDDS						= 18393826778087948287UL;
-		public const ulong Set_HFAdc_PGA_0				= 18394671203018080256UL;
-		public const ulong Set_HFAdc_PGA_1				= 18394952677994790911UL;
-		public const ulong Set_HFDac_PD1_0				= 18395797102924922880UL;
-		public const ulong Set_HFDac_PD1_1				= 18396078577901633535UL;
-		public const ulong Set_HFDac_PD2_0				= 18396078577901633536UL;
-		public const ulong Set_HFDac_PD2_1				= 18396360052878344191UL;
-		public const ulong ResetSystemTime				= 18389041703483867135UL;
-		public const ulong SetStartPulseProgramOn		= 18397485952785186815UL;
-		public const ulong SetGradAmpMuteOn				= 18394108253064658944UL;
-		public const ulong SetGradAmpMuteOff			= 18394389728041369599UL;
-		public const ulong SetGradAmpSleepOn			= 18394389728041369600UL;
-		public const ulong SetGradAmpSleepOff			= 18394671203018080255UL;
-		public const ulong ResetDataCounter				= 18375530904601755647UL;
+		public const ulong Set_GradAmpSoftmuteDisable_0	= 0xFFA0000000000000;
+		public const ulong Set_GradAmpSoftmuteDisable_1	= 0xFFA0FFFFFFFFFFFF;
+		public const ulong Reset_PPGCounter				= 0xFFB0000000000000;
+		public const ulong MixMode_1					= 0xFA01000000000A0F;
+		public const ulong MixMode_0					= 0xFA01000000000A00;
+		public const ulong DAC_AD9783_SPI_Enable		= 0xFA00000000000001;
+		public const ulong DAC_AD9783_SPI_Disable		= 0xFA00000000000000;
+		public const ulong DAC_AD9783_SPI_Write			= 0xFA01000000000000;
+		public const ulong Set_HFDac8555_AmpEnable_0	= 0xFF41000000000000;
+		public const ulong Set_HFDac8555_AmpEnable_1	= 0xFF41FFFFFFFFFFFF;
+		public const ulong SetPackageEnd				= 0xFF42FFFFFFFFFFFF;
+		public const ulong ResetDDS						= 0xFF43FFFFFFFFFFFF;
+		public const ulong Set_HFAdc_PGA_0				= 0xFF47000000000000;
+		public const ulong Set_HFAdc_PGA_1				= 0xFF47FFFFFFFFFFFF;
+		public const ulong Set_HFDac_PD1_0				= 0xFF4B000000000000;
+		public const ulong Set_HFDac_PD1_1				= 0xFF4BFFFFFFFFFFFF;
+		public const ulong Set_HFDac_PD2_0				= 0xFF4C000000000000;
+		public const ulong Set_HFDac_PD2_1				= 0xFF4CFFFFFFFFFFFF;
+		public const ulong ResetSystemTime				= 0xFF32FFFFFFFFFFFF;
+		public const ulong SetStartPulseProgramOn		= 0xFF50FFFFFFFFFFFF;
+		public const ulong SetGradAmpMuteOn				= 0xFF45000000000000;
+		public const ulong SetGradAmpMuteOff			= 0xFF45FFFFFFFFFFFF;
+		public const ulong SetGradAmpSleepOn			= 0xFF46000000000000;
+		public const ulong SetGradAmpSleepOff			= 0xFF46FFFFFFFFFFFF;
+		public const ulong ResetDataCounter				= 0xFF02FFFFFFFFFFFF;
 		/// <summary>
 		/// The TX2GRAD words differ only in their lowest bits: DISABLE ends in 0x00 and GRAD0 to
 		/// GRAD3 end in 0x10 to 0x13. The low nibble therefore selects the gradient output.
 		/// </summary>
-		public const ulong TX2GRAD_DISABLE				= 18401708077435846656UL;
-		public const ulong TX2GRAD_GRAD0				= 18401708077435846672UL;
-		public const ulong TX2GRAD_GRAD1				= 18401708077435846673UL;
-		public const ulong TX2GRAD_GRAD2				= 18401708077435846674UL;
-		public const ulong TX2GRAD_GRAD3				= 18401708077435846675UL;
+		public const ulong TX2GRAD_DISABLE				= 0xFF60000000000000;
+		public const ulong TX2GRAD_GRAD0				= 0xFF60000000000010;
+		public const ulong TX2GRAD_GRAD1				= 0xFF60000000000011;
+		public const ulong TX2GRAD_GRAD2				= 0xFF60000000000012;
+		public const ulong TX2GRAD_GRAD3				= 0xFF60000000000013;
 	}
 }

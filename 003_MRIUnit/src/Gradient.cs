@@ -67,12 +67,12 @@ namespace MRIUnit
 			// The module time correction starts at zero, so it has no effect until it is set.
 			GradModule = 0.0;
 		
-			for (int i = 0, i0 = trs; i < i0; i++)
+			for (int i = 0; i < trs; i++)
 			{
 				autoEnd[i]  = true;
 				Elements[i] = 0;
 			
-				for (int j = 0, j0 = gradpoints; j < j0; j++)
+				for (int j = 0; j < gradpoints; j++)
 				{
 					// Unused points get the _TMAX time and zero amplitude, which keeps them after
 					// any real point.

@@ -168,7 +168,7 @@ namespace MRIUnit
             if (DebugEnableU64 && Directory.Exists(DebugDirectory))
             {
                
-                this.cUnit.writeToFile64((String)(DebugDirectory + @"\commandsU64_default.txt"), false);
+                this.cUnit.writeToFile64(DebugDirectory + @"\commandsU64_default.txt", false);
             }
             return cUnit.commandArray;
         }
@@ -735,38 +735,36 @@ namespace MRIUnit
         }
         /// <summary>
         /// Copies one loop of pulse elements into a unit pulse block. The loop-wide settings are
-        /// taken from index i, and each element's timing and RF values from row i.
+        /// taken from entry index, and each element's timing and RF values from row index.
         /// </summary>
         private void createHFPulses(ref HFPulses pulses, int index)
         {
             try
             {
-
-                int i = index;
-                if (pulses.Elements[i] > 0)
+                if (pulses.Elements[index] > 0)
                 {
                     
-                    ControlUnit.HFPulses e = new ControlUnit.HFPulses(pulses.Elements[i]);
-                    e.setBlankAfter = pulses.setBlankAfter[i];
-                    e.setPulseOffset = pulses.setPulseOffset[i];
-                    e.setNetworkMode = pulses.setNetworkMode[i];
-                    e.setNetworkForward = pulses.setNetworkForward[i];
-                    e.setSwitchMode = pulses.setSwitchMode[i];
-                    e.autoEnd = pulses.autoEnd[i];
+                    ControlUnit.HFPulses e = new ControlUnit.HFPulses(pulses.Elements[index]);
+                    e.setBlankAfter = pulses.setBlankAfter[index];
+                    e.setPulseOffset = pulses.setPulseOffset[index];
+                    e.setNetworkMode = pulses.setNetworkMode[index];
+                    e.setNetworkForward = pulses.setNetworkForward[index];
+                    e.setSwitchMode = pulses.setSwitchMode[index];
+                    e.autoEnd = pulses.autoEnd[index];
                     e.Channel = pulses.Channel;
                     // Addresses for this block start at offset 0.
                     e.adressOffset = 0;
-                    e.BlankAfter = pulses.BlankAfter[i];
-                    e.PulseOffset = pulses.PulseOffset[i];
-                    for (int j = 0; j < pulses.Elements[i]; j++)
+                    e.BlankAfter = pulses.BlankAfter[index];
+                    e.PulseOffset = pulses.PulseOffset[index];
+                    for (int j = 0; j < pulses.Elements[index]; j++)
                     {
-                        e.StartTime[j] = pulses.StartTime[i, j];
-                        e.StopTime[j] = pulses.StopTime[i, j];
-                        e.Power[j] = pulses.Power[i, j];
-                        e.Frequency[j] = pulses.Frequency[i, j];
-                        e.Phase[j] = pulses.Phase[i, j];
-                        e.AddChannel[j] = pulses.AddChannel[i, j];
-                        e.BlankACQAfter[j] = pulses.BlankACQAfter[i, j];
+                        e.StartTime[j] = pulses.StartTime[index, j];
+                        e.StopTime[j] = pulses.StopTime[index, j];
+                        e.Power[j] = pulses.Power[index, j];
+                        e.Frequency[j] = pulses.Frequency[index, j];
+                        e.Phase[j] = pulses.Phase[index, j];
+                        e.AddChannel[j] = pulses.AddChannel[index, j];
+                        e.BlankACQAfter[j] = pulses.BlankACQAfter[index, j];
                     }
                     cUnit.createHFPulses(ref e);
                    
@@ -784,20 +782,18 @@ namespace MRIUnit
         {
             try
             {
-
-                int i = index;
-                if (iovalues.Elements[i] > 0)
+                if (iovalues.Elements[index] > 0)
                 {
                     
                     // The unit block is sized to exactly this loop's element count. Only the first
-                    // Elements[i] entries of row i are read.
-                    ControlUnit.DigitalIO e = new ControlUnit.DigitalIO(iovalues.Elements[i]);
-                    e.autoEnd = iovalues.autoEnd[i];
+                    // Elements[index] entries of row index are read.
+                    ControlUnit.DigitalIO e = new ControlUnit.DigitalIO(iovalues.Elements[index]);
+                    e.autoEnd = iovalues.autoEnd[index];
                     e.adressOffset = 0;
-                    for (int j = 0; j < iovalues.Elements[i]; j++)
+                    for (int j = 0; j < iovalues.Elements[index]; j++)
                     {
-                        e.EventTime[j] = iovalues.EventTime[i, j];
-                        e.IOValues[j] = iovalues.IOValues[i, j];
+                        e.EventTime[j] = iovalues.EventTime[index, j];
+                        e.IOValues[j] = iovalues.IOValues[index, j];
                     }
                     cUnit.createIOs(ref e);
                     
@@ -815,21 +811,19 @@ namespace MRIUnit
         {
             try
             {
-
-                int i = index;
-                if (grad.Elements[i] > 0)
+                if (grad.Elements[index] > 0)
                 {
                     // The unit gradient is sized to this loop's element count, and its time and
                     // amplitude pairs are copied in order.
-                    ControlUnit.Gradient e = new ControlUnit.Gradient(grad.Elements[i]);
+                    ControlUnit.Gradient e = new ControlUnit.Gradient(grad.Elements[index]);
                     // GradModule is rounded before it reaches the unit, so for example 2.0000001
                     // becomes module 2.
                     e.GradModule = Math.Round(grad.GradModule);
-                    e.autoEnd = grad.autoEnd[i];
-                    for (int j = 0; j < grad.Elements[i]; j++)
+                    e.autoEnd = grad.autoEnd[index];
+                    for (int j = 0; j < grad.Elements[index]; j++)
                     {
-                        e.Amplitudes[j] = grad.Amplitudes[i, j];
-                        e.Times[j] = grad.Times[i, j];
+                        e.Amplitudes[j] = grad.Amplitudes[index, j];
+                        e.Times[j] = grad.Times[index, j];
                     }
                     cUnit.createGradients(ref e);
                 }
@@ -846,31 +840,29 @@ namespace MRIUnit
         {
             try
             {
-
-                int i = index;
-                if (acqs.Elements[i] > 0)
+                if (acqs.Elements[index] > 0)
                 {
-                    // Loop-wide settings come from index i. Per-window settings, including both
-                    // frequencies and both phases, come from row i.
-                    ControlUnit.HFAcquisition e = new ControlUnit.HFAcquisition(acqs.Elements[i]);
-                    e.autoEnd = acqs.autoEnd[i];
-                    e.onlyRaw = acqs.onlyRaw[i];
-                    e.setPreamplifier = acqs.setPreamplifier[i];
-                    e.Preamplifier = acqs.Preamplifier[i];
-                    e.fPowerSync = acqs.fPowerSync[i];
-                    e.setAutoPowerSyncFrequency = acqs.setAutoPowerSyncFrequency[i];
-                    e.setPowerSyncFrequency = acqs.setPowerSyncFrequency[i];                    
-                    for (int j = 0; j < acqs.Elements[i]; j++)
+                    // Loop-wide settings come from entry index. Per-window settings, including both
+                    // frequencies and both phases, come from row index.
+                    ControlUnit.HFAcquisition e = new ControlUnit.HFAcquisition(acqs.Elements[index]);
+                    e.autoEnd = acqs.autoEnd[index];
+                    e.onlyRaw = acqs.onlyRaw[index];
+                    e.setPreamplifier = acqs.setPreamplifier[index];
+                    e.Preamplifier = acqs.Preamplifier[index];
+                    e.fPowerSync = acqs.fPowerSync[index];
+                    e.setAutoPowerSyncFrequency = acqs.setAutoPowerSyncFrequency[index];
+                    e.setPowerSyncFrequency = acqs.setPowerSyncFrequency[index];                    
+                    for (int j = 0; j < acqs.Elements[index]; j++)
                     {
-                        e.StartTime[j] = acqs.StartTime[i, j];
-                        e.StopTime[j] = acqs.StopTime[i, j];
-                        e.DecimationRate[j] = acqs.DecimationRate[i, j];
-                        e.SetDecimation[j] = acqs.SetDecimation[i, j];
-                        e.DataMode[j] = acqs.DataMode[i, j];
-                        e.Frequency[j] = acqs.Frequency[i, j];
-                        e.Frequency2[j] = acqs.Frequency2[i, j];
-                        e.Phase[j] = acqs.Phase[i, j];
-                        e.Phase2[j] = acqs.Phase2[i, j];
+                        e.StartTime[j] = acqs.StartTime[index, j];
+                        e.StopTime[j] = acqs.StopTime[index, j];
+                        e.DecimationRate[j] = acqs.DecimationRate[index, j];
+                        e.SetDecimation[j] = acqs.SetDecimation[index, j];
+                        e.DataMode[j] = acqs.DataMode[index, j];
+                        e.Frequency[j] = acqs.Frequency[index, j];
+                        e.Frequency2[j] = acqs.Frequency2[index, j];
+                        e.Phase[j] = acqs.Phase[index, j];
+                        e.Phase2[j] = acqs.Phase2[index, j];
                     }
                     // The last power-sync frequency is reset only when loop 0 carries
                     // acquisitions, so the first acquisition of a sequence does not reuse a value
