@@ -37,7 +37,7 @@ namespace PDDevices
                         UsbDevice device = Devices[j].Device;
                         if (device != null)
                         {
-                            all_short_SN[i] = (device.Info.SerialString);
+                            all_short_SN[i] = device.Info.SerialString;
                             device.Close();
                             i++;
                         }
