@@ -104,12 +104,12 @@ namespace PDLift{
                 int old_timeout = ComPort.ReadTimeout;
                 ComPort.ReadTimeout = 10;
                 try {
-                    int debug_counter = 0;
+                    int line_count = 0;
                     // Reads at most 10 lines, each limited to 10 ms, then takes whatever is left.
                     // Any read error goes into the returned text instead of being thrown.
-                    while(ComPort.BytesToRead > 0 && debug_counter<10) {
+                    while(ComPort.BytesToRead > 0 && line_count<10) {
                         Buffer += ComPort.ReadLine();
-                        debug_counter++;
+                        line_count++;
                     }
                     Buffer += ComPort.ReadExisting();
                     // The caller's timeout is put back on both the success path and the error
