@@ -277,7 +277,7 @@ namespace PDSerialPort
         if (tmpPort.IsOpen)
         {
           // Keep the caller's read timeout so it can be restored once the drain below finishes.
-          int _p = tmpPort.ReadTimeout;
+          int oldReadTimeout = tmpPort.ReadTimeout;
           string _mess = "";
 
           // A 10 ms timeout keeps each drain pass short: ten passes that all time out cost about
@@ -299,7 +299,7 @@ namespace PDSerialPort
             }
           }
 
-          tmpPort.ReadTimeout = _p;
+          tmpPort.ReadTimeout = oldReadTimeout;
         }
       }
     }
